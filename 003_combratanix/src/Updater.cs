@@ -27,6 +27,15 @@ internal struct StateData
     }
 }
 
+/// <summary>
+/// State of a query result in qs.xml. The tray reads the same states under its own names.
+/// </summary>
+public enum QueryState
+{
+    Initial, Downloading, Downloaded, Remove, DONE_INSTALLED,
+    VIRGIN = Initial, IN_PROGRESS = Downloading, COMPLETE = Downloaded
+}
+
 public class QueryResult
 {
     public string BaseUrl;
