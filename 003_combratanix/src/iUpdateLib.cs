@@ -33,7 +33,7 @@ namespace com.bratanix
 		/// </summary>
 		public static string RootDir {
 			get {
-				string path = String.Format(@"{0}\Example Vendor", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+				string path = String.Format(@"{0}\BrataNix", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
 				try {
 					if (!Directory.Exists(path)) {
 						Directory.CreateDirectory(path);

@@ -108,7 +108,7 @@ namespace com.bratanix
             // save message data structure
             // get local path 
             string ldata = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) +
-                "\\Brightfield Software\\imessage";
+                "\\BrataNix\\imessage";
             // create directory
             if (!Directory.Exists(ldata))
             {
