@@ -312,6 +312,7 @@ public partial class iUpdateLogin : Form {
                         iUpdateLib.SaveListOfQueryResults(lqr);
                     }
                 } else {
+                    newtl.Add(o.Key, o.Value);
                     nnotif++;
                 }
             }
