@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Serialization;
+using Microsoft.Win32;
+using com.bratanix;
+using Xunit;
+
+// The parts share CommonApplicationData and Mono's registry: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace tests
+{
+    /// <summary>
+    /// Helpers shared by the tests: a clean data folder and registry, registrations, settings and
+    /// runs of the service and of the command-line programs.
+    /// </summary>
+    public static class Suite
+    {
+        public const string REGKEY = @"SOFTWARE\ZALTALIN Hellas";
+        // The update-server stand-in, started by .ci/run on port 80 of this machine.
+        public const string HOST = "127.0.0.1";
+        public static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BrataNix");
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
+
+        public static void Clean()
+        {
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
+            Registry.LocalMachine.DeleteSubKeyTree(REGKEY, false);
+        }
+
+        public static string Temp(string name, string text)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "iupdate-tests");
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public static void Register(string program, string version, string serial, string localPath = "/tmp")
+        {
+            string ini = Temp(program + ".ini", string.Format("[Ftp]\r\nHost={0}\r\nSSL=0\r\nSN={1}\r\nLocalPath={2}\r\n", HOST, serial, localPath));
+            new iUpdateLib().LibMain(new[] { "add", program, version, ini });
+        }
+
+        public static void Settings(string key, params string[] namesAndValues)
+        {
+            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(REGKEY + "\\" + key))
+                for (int i = 0; i < namesAndValues.Length; i += 2)
+                    rk.SetValue(namesAndValues[i], namesAndValues[i + 1]);
+        }
+
+        public static bool WaitFor(Func<bool> done, int seconds = 30)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!done() && sw.Elapsed.TotalSeconds < seconds)
+                Thread.Sleep(100);
+            return done();
+        }
+
+        /// <summary>Runs iUpdateMain.Main as the service does, until done() or the time is out.</summary>
+        public static void RunService(Action<iUpdateMain> whileRunning)
+        {
+            iUpdateMain m = new iUpdateMain("iUpdate");
+            Thread t = new Thread(m.Main);
+            t.Start();
+            try
+            {
+                whileRunning(m);
+            }
+            finally
+            {
+                m.Abort = true;
+                t.Join(30000);
+            }
+        }
+
+        public static string[] Files(string pattern)
+        {
+            return Directory.GetFiles(iUpdateLib.FilesDir, pattern);
+        }
+
+        public static T Read<T>(string file)
+        {
+            using (StreamReader sr = new StreamReader(file))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(sr);
+        }
+
+        public static QueryResult State(string program)
+        {
+            return iUpdateLib.GetListOfQueryResults().FirstOrDefault(q => q.Program == program);
+        }
+
+        public static string Log()
+        {
+            return Directory.Exists(iUpdateLib.LogPath)
+                ? string.Concat(Directory.GetFiles(iUpdateLib.LogPath).Select(File.ReadAllText)) : string.Empty;
+        }
+
+        /// <summary>Runs a program of the suite under mono and returns its exit code.</summary>
+        public static int Run(string file, string args, int seconds = 60)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", file, args));
+            psi.UseShellExecute = false;
+            using (Process p = Process.Start(psi))
+            {
+                if (!p.WaitForExit(seconds * 1000))
+                {
+                    p.Kill();
+                    return -1;
+                }
+                return p.ExitCode;
+            }
+        }
+    }
+}
