@@ -381,8 +381,8 @@ public partial class iUpdateLogin : Form {
 
             for(int i= lqr.Count- 1; i>= 0; i--) {
                 QueryResult tqr= lqr[i];
-                string tdir= string.Format("{0}\\{1} {2}", df,
-                    tqr.Program, tqr.Version);
+                string tdir= Path.Combine(df, string.Format("{0} {1}",
+                    tqr.Program, tqr.Version));
                 dirs[i]= tdir;
                 bool tdtexi= Directory.Exists(tdir);
 
