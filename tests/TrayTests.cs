@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Serialization;
+using com.bratanix;
+using Xunit;
+using Tray = iUpdateLogin.iUpdateLogin;
+
+namespace tests
+{
+    /// <summary>The tray's jobs, with its form built and pumped under Xvfb.</summary>
+    public class TrayTests : IDisposable
+    {
+        private Tray tray;
+
+        public TrayTests()
+        {
+            Suite.Clean();
+            Suite.Settings("iUpdateLogin", "PollingPeriod", "200", "Notifications", "2", "TimeBetweenNotifications", "0", "BaloonTime", "100");
+        }
+
+        public void Dispose()
+        {
+            if (tray != null)
+            {
+                tray.Close();
+                tray.Dispose();
+            }
+        }
+
+        private static T Field<T>(object o, string name)
+        {
+            return o == null ? default(T) : (T)typeof(Tray).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        private T Field<T>(string name)
+        {
+            return Field<T>(tray, name);
+        }
+
+        private static bool Pump(Func<bool> done, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        private static ResponseObject Offer(string program, string version, params string[] files)
+        {
+            ResponseObject ro = new ResponseObject();
+            ro.BaseUrl = "http://" + Suite.HOST;
+            ro.Program = program;
+            ro.Version = version;
+            for (int i = 0; i < files.Length; i++)
+            {
+                ResponseFileData rfd = new ResponseFileData();
+                rfd.Url = ro.BaseUrl + "/data/" + files[i];
+                rfd.LocalName = files[i];
+                rfd.InitialIdx = i;
+                rfd.Date = new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+                ro.Data.Add(rfd);
+            }
+            return ro;
+        }
+
+        private static void Write(string name, params ResponseObject[] ros)
+        {
+            using (StreamWriter sw = new StreamWriter(Path.Combine(iUpdateLib.FilesDir, name)))
+                new XmlSerializer(typeof(List<ResponseObject>)).Serialize(sw, ros.ToList());
+        }
+
+        private void Start()
+        {
+            tray = new Tray();
+            tray.Show();
+        }
+
+        private ToolStripMenuItem Menu(string name)
+        {
+            return Field<ToolStripMenuItem>(name);
+        }
+
+        /// <summary>
+        /// Answers the next dialog whose type name contains typeName, from another thread, while
+        /// the test's own call waits in it; returns what the dialog said.
+        /// </summary>
+        private static Func<string> Answer(string typeName, DialogResult result)
+        {
+            string seen = null;
+            Thread t = new Thread(() => {
+                DateTime end = DateTime.Now.AddSeconds(20);
+                while (seen == null && DateTime.Now < end)
+                {
+                    Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains(typeName) && x.Visible);
+                    if (f != null)
+                    {
+                        f.Invoke((MethodInvoker)delegate {
+                            seen = string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text));
+                            f.DialogResult = result;
+                        });
+                    }
+                    Thread.Sleep(50);
+                }
+            });
+            t.Start();
+            return () => { t.Join(); return seen; };
+        }
+
+        private string Downloaded(string dest)
+        {
+            Suite.Register("demo", "1.0", "X");
+            ResponseObject ro = Offer("demo", "2.0", "one.txt", "two.dat");
+            ro.Data[0].Dest = dest;
+            string dir = Path.Combine(iUpdateLib.DownloadDir, "demo 2.0");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "0.tmp"), "first");
+            File.WriteAllText(Path.Combine(dir, "1.tmp"), "second");
+            List<QueryResult> lqr = iUpdateLib.GetListOfQueryResults();
+            ro.SetState(lqr, QueryState.Downloaded);
+            iUpdateLib.SaveListOfQueryResults(lqr);
+            iUpdateMain.AddToCompleted(ro.BaseUrl, iUpdateLib.FilesDir, ro);
+            Start();
+            Assert.True(Pump(() => Menu("idu").DropDownItems.Count == 1));
+            return dir;
+        }
+
+        [Fact]
+        public void StartsHiddenWithItsIconAndClearsTheSavedList()
+        {
+            Suite.Register("demo", "1.0", "X");
+            NotificationObject no = new NotificationObject();
+            no.ro = Offer("demo", "2.0");
+            no.BrowserOpen = true;
+            no.Notifications = 2;
+            using (StreamWriter sw = new StreamWriter(Path.Combine(iUpdateLib.FilesDir, "TheList.xml")))
+                new XmlSerializer(typeof(List<NotificationObject>)).Serialize(sw, new List<NotificationObject> { no });
+
+            Start();
+            Assert.True(Pump(() => !tray.Visible && Field<NotifyIcon>("ico").Visible));
+            Assert.Equal(200, Field<System.Windows.Forms.Timer>("t1").Interval);
+            Assert.False(tray.TheList["demo"].BrowserOpen);
+            NotificationObject saved = Suite.Read<List<NotificationObject>>(Path.Combine(iUpdateLib.FilesDir, "TheList.xml")).Single();
+            Assert.False(saved.BrowserOpen);
+        }
+
+        [Fact]
+        public void NewVersionsAreNotifiedAndOpenABrowser()
+        {
+            Suite.Register("demo", "1.0", "X");
+            Suite.Register("other", "1.0", "X");
+            Write("new1.xml", Offer("demo", "2.0"), Offer("other", "3.0"));
+            Start();
+            NotifyIcon ico = Field<NotifyIcon>("ico");
+            Assert.True(Pump(() => Menu("snv").DropDownItems.Count == 2));
+            Assert.Contains("New version(s):", ico.BalloonTipText);
+            Assert.Contains("demo 2.0", ico.BalloonTipText);
+            Assert.Contains("other 3.0", ico.BalloonTipText);
+            // At most Notifications (2) times.
+            Assert.True(Pump(() => tray.TheList["demo"].Notifications == 2));
+            Thread.Sleep(600);
+            Pump(() => false, 1);
+            Assert.Equal(2, tray.TheList["demo"].Notifications);
+
+            ToolStripItem item = Menu("snv").DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "demo 2.0");
+            item.PerformClick();
+            Assert.True(Pump(() => Application.OpenForms.OfType<iUpdateLogin.Browser>().Any()));
+            iUpdateLogin.Browser browser = Application.OpenForms.OfType<iUpdateLogin.Browser>().Single();
+            Assert.Equal("demo 2.0", browser.Text);
+            Assert.True(tray.TheList["demo"].BrowserOpen);
+            item.PerformClick();
+            Pump(() => false, 1);
+            Assert.Single(Application.OpenForms.OfType<iUpdateLogin.Browser>());
+            browser.Close();
+            Assert.True(Pump(() => !tray.TheList["demo"].BrowserOpen));
+        }
+        [Fact]
+        public void CompletedDownloadsAreOfferedForInstallation()
+        {
+            Downloaded("");
+            Assert.Contains("Download(s) complete:\r\ndemo 2.0", Field<NotifyIcon>("ico").BalloonTipText);
+            Assert.Equal("demo 2.0", Menu("idu").DropDownItems[0].Text);
+            Assert.Equal("demo 2.0", Menu("frd").DropDownItems[0].Text);
+            Assert.True(Menu("idu").Enabled && Menu("frd").Enabled);
+        }
+
+        [Fact]
+        public void InstallCopiesTheFilesRunsExecAndIsDoneOnceRegistered()
+        {
+            string dest = Path.Combine(Path.GetTempPath(), "iupdate-tests", "dest");
+            if (Directory.Exists(dest))
+                Directory.Delete(dest, true);
+            string ran = Path.Combine(Path.GetTempPath(), "iupdate-tests", "ran");
+            File.Delete(ran);
+            string script = Suite.Temp("setup.sh", "#!/bin/sh\necho done > " + ran + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+            string dir = Downloaded(dest);
+            tray.TheList["demo"].ro.Exec.Add(script);
+
+            Menu("idu").DropDownItems[0].PerformClick();
+            Assert.Equal("first", File.ReadAllText(Path.Combine(dest, "one.txt")));
+            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), File.GetLastWriteTimeUtc(Path.Combine(dest, "one.txt")));
+            Assert.Equal("second", File.ReadAllText(Path.Combine(dir, "two.dat")));
+            Assert.True(File.Exists(ran));
+
+            new iUpdateLib().LibMain(new[] { "update", "demo", "2.0" });
+            Assert.True(Pump(() => !Directory.Exists(dir)));
+            Assert.True(Pump(() => Suite.State("demo").State == QueryState.DONE_INSTALLED));
+        }
+
+        [Fact]
+        public void ForceRedownloadDeletesTheCopiesAndAsksForAQuery()
+        {
+            string dir = Downloaded("");
+            File.WriteAllText(Path.Combine(dir, "two.dat"), "installed");
+            Func<string> warning = Answer("MessageBox", DialogResult.Yes);
+            Menu("frd").DropDownItems[0].PerformClick();
+            Assert.NotNull(warning());
+            Assert.False(File.Exists(Path.Combine(dir, "1.tmp")));
+            Assert.False(File.Exists(Path.Combine(dir, "two.dat")));
+            Assert.Equal(QueryState.VIRGIN, Suite.State("demo").State);
+            Assert.False(tray.TheList.ContainsKey("demo"));
+            Assert.True(File.Exists(Path.Combine(iUpdateLib.FilesDir, "$$$1.TMP")));
+        }
+
+        [Fact]
+        public void CheckMenusSignalTheService()
+        {
+            Start();
+            Menu("CheckNow").PerformClick();
+            Assert.True(File.Exists(Path.Combine(iUpdateLib.FilesDir, "$$$1.TMP")));
+            Field<System.Windows.Forms.Timer>("t").Interval = 300;
+            ToolStripMenuItem hourly = Menu("toolStripMenuItem2");
+            hourly.PerformClick();
+            Assert.True(File.Exists(Path.Combine(iUpdateLib.FilesDir, "$$$2.TMP")));
+            Assert.False(hourly.Enabled);
+            Assert.True(Pump(() => hourly.Enabled));
+        }
+
+        [Fact]
+        public void AboutOpensAndExitAsksFirst()
+        {
+            Start();
+            Func<string> about = Answer("FormAbout", DialogResult.OK);
+            Menu("toolStripMenuItem3").PerformClick();
+            Assert.Contains("ZALTALIN iUpdate", about());
+
+            Func<string> no = Answer("MessageBox", DialogResult.No);
+            Menu("exitToolStripMenuItem").PerformClick();
+            Assert.NotNull(no());
+            Assert.False(tray.IsDisposed);
+            Func<string> yes = Answer("MessageBox", DialogResult.Yes);
+            Menu("exitToolStripMenuItem").PerformClick();
+            Assert.NotNull(yes());
+            Assert.True(Pump(() => tray.IsDisposed));
+        }
+    }
+}
