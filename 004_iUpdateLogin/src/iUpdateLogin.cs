@@ -175,7 +175,6 @@ public partial class iUpdateLogin : Form {
 
     private void bg_DoWork(object sender, DoWorkEventArgs e) {
         try {
-            t1.Enabled= true;
             while(!bg.CancellationPending) {
                 if(Poll) {
                     DoPoll();
@@ -795,6 +794,8 @@ public partial class iUpdateLogin : Form {
     private void iUpdateLogin_Shown(object sender, EventArgs e) {
         this.Visible= false;
         this.ico.Visible= true;
+        // the polling timer ticks on this thread, which runs the message loop
+        t1.Enabled= true;
         bg.RunWorkerAsync();
     }
 
