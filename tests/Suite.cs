@@ -87,8 +87,8 @@ namespace tests
 
         public static T Read<T>(string file)
         {
-            using (StreamReader sr = new StreamReader(file))
-                return (T)new XmlSerializer(typeof(T)).Deserialize(sr);
+            using (FileStream fs = iUpdateLib.GetFS(file, FileMode.Open, FileAccess.Read, FileShare.Read))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(fs);
         }
 
         public static QueryResult State(string program)

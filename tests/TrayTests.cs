@@ -27,9 +27,20 @@ namespace tests
         {
             if (tray != null)
             {
+                Quiesce();
                 tray.Close();
                 tray.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Stops the polling timer and lets a poll under way end: the poll, on its own thread,
+        /// still uses the icon and menus that closing the form takes away.
+        /// </summary>
+        private void Quiesce()
+        {
+            Field<System.Windows.Forms.Timer>("t1").Enabled = false;
+            Thread.Sleep(500);
         }
 
         private static T Field<T>(object o, string name)
@@ -128,7 +139,7 @@ namespace tests
             iUpdateLib.SaveListOfQueryResults(lqr);
             iUpdateMain.AddToCompleted(ro.BaseUrl, iUpdateLib.FilesDir, ro);
             Start();
-            Assert.True(Pump(() => Menu("idu").DropDownItems.Count == 1));
+            Assert.True(Pump(() => Menu("idu").DropDownItems.Count == 1 && Field<NotifyIcon>("ico").BalloonTipText.StartsWith("Download(s) complete:")));
             return dir;
         }
 
@@ -146,8 +157,12 @@ namespace tests
             Start();
             Assert.True(Pump(() => !tray.Visible && Field<NotifyIcon>("ico").Visible));
             Assert.Equal(200, Field<System.Windows.Forms.Timer>("t1").Interval);
+            // Every poll saves the list again.
+            string list = Path.Combine(iUpdateLib.FilesDir, "TheList.xml");
+            File.Delete(list);
+            Assert.True(Pump(() => File.Exists(list)));
             Assert.False(tray.TheList["demo"].BrowserOpen);
-            NotificationObject saved = Suite.Read<List<NotificationObject>>(Path.Combine(iUpdateLib.FilesDir, "TheList.xml")).Single();
+            NotificationObject saved = Suite.Read<List<NotificationObject>>(list).Single();
             Assert.False(saved.BrowserOpen);
         }
 
@@ -159,8 +174,7 @@ namespace tests
             Write("new1.xml", Offer("demo", "2.0"), Offer("other", "3.0"));
             Start();
             NotifyIcon ico = Field<NotifyIcon>("ico");
-            Assert.True(Pump(() => Menu("snv").DropDownItems.Count == 2));
-            Assert.Contains("New version(s):", ico.BalloonTipText);
+            Assert.True(Pump(() => Menu("snv").DropDownItems.Count == 2 && ico.BalloonTipText.StartsWith("New version(s):")));
             Assert.Contains("demo 2.0", ico.BalloonTipText);
             Assert.Contains("other 3.0", ico.BalloonTipText);
             // At most Notifications (2) times.
@@ -210,6 +224,9 @@ namespace tests
             Assert.Equal("second", File.ReadAllText(Path.Combine(dir, "two.dat")));
             Assert.True(File.Exists(ran));
 
+            // Polls start from the form's timer, which ticks only while this thread pumps: let the
+            // last one end before the registry is written.
+            Thread.Sleep(500);
             new iUpdateLib().LibMain(new[] { "update", "demo", "2.0" });
             Assert.True(Pump(() => !Directory.Exists(dir)));
             Assert.True(Pump(() => Suite.State("demo").State == QueryState.DONE_INSTALLED));
@@ -252,6 +269,7 @@ namespace tests
             Menu("toolStripMenuItem3").PerformClick();
             Assert.Contains("ZALTALIN iUpdate", about());
 
+            Quiesce();
             Func<string> no = Answer("MessageBox", DialogResult.No);
             Menu("exitToolStripMenuItem").PerformClick();
             Assert.NotNull(no());
