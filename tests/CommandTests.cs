@@ -66,6 +66,29 @@ namespace tests
         }
 
         [Fact]
+        public void BadArgumentsAndIniFilesAreRefusedWithAMessage()
+        {
+            Suite.Register("other", "1.0", "AB-12");
+            string[][] calls = {
+                new[] { "add", "demo", "1.0" },
+                new[] { "add", "demo", "1.0", "/nonexistent/demo.ini" },
+                new[] { "add", "demo", "1.0", Suite.Temp("nohost.ini", "SN=AB\r\nLocalPath=/opt") },
+                new[] { "add", "demo", "1.0", Suite.Temp("nosn.ini", "Host=h\r\nLocalPath=/opt") },
+                new[] { "add", "demo", "1.0", Suite.Temp("nopath.ini", "Host=h\r\nSN=AB") },
+                new[] { "update", "demo", "2.0" },
+            };
+            string[] messages = { "Syntax", "INI file /nonexistent/demo.ini not found", "Host not specified",
+                "Serial number not specified", "Local not specified", "Program demo was not registered" };
+            for (int i = 0; i < calls.Length; i++)
+            {
+                Func<string> box = Suite.Answer("MessageBox", System.Windows.Forms.DialogResult.OK);
+                new iUpdateLib().LibMain(calls[i]);
+                Assert.Contains(messages[i], box());
+            }
+            Assert.Null(Registered("demo"));
+        }
+
+        [Fact]
         public void ImessageStagesANumberedFolderWithPiecesAndDescription()
         {
             string staged = Path.Combine(Suite.Root, "imessage");

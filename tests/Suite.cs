@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Serialization;
 using Microsoft.Win32;
 using com.bratanix;
@@ -100,6 +102,35 @@ namespace tests
         {
             return Directory.Exists(iUpdateLib.LogPath)
                 ? string.Concat(Directory.GetFiles(iUpdateLib.LogPath).Select(File.ReadAllText)) : string.Empty;
+        }
+
+        /// <summary>
+        /// Answers the next dialog whose type name contains typeName, from another thread, while
+        /// the test's own call waits in it; returns what the dialog said.
+        /// </summary>
+        public static Func<string> Answer(string typeName, DialogResult result)
+        {
+            string seen = null;
+            Thread t = new Thread(() => {
+                DateTime end = DateTime.Now.AddSeconds(20);
+                while (seen == null && DateTime.Now < end)
+                {
+                    Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains(typeName) && x.Visible);
+                    if (f != null)
+                    {
+                        f.Invoke((MethodInvoker)delegate {
+                            // The texts it holds: its caption, its controls', and its message.
+                            seen = string.Join(" ", new[] { f.Text }.Concat(f.Controls.Cast<Control>().Select(c => c.Text))
+                                .Concat(f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                                    .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f))));
+                            f.DialogResult = result;
+                        });
+                    }
+                    Thread.Sleep(50);
+                }
+            });
+            t.Start();
+            return () => { t.Join(); return seen; };
         }
 
         /// <summary>Runs a program of the suite under mono and returns its exit code.</summary>

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
+using Microsoft.Win32;
 using com.bratanix;
 using Xunit;
 using Tray = iUpdateLogin.iUpdateLogin;
@@ -97,32 +98,6 @@ namespace tests
         private ToolStripMenuItem Menu(string name)
         {
             return Field<ToolStripMenuItem>(name);
-        }
-
-        /// <summary>
-        /// Answers the next dialog whose type name contains typeName, from another thread, while
-        /// the test's own call waits in it; returns what the dialog said.
-        /// </summary>
-        private static Func<string> Answer(string typeName, DialogResult result)
-        {
-            string seen = null;
-            Thread t = new Thread(() => {
-                DateTime end = DateTime.Now.AddSeconds(20);
-                while (seen == null && DateTime.Now < end)
-                {
-                    Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains(typeName) && x.Visible);
-                    if (f != null)
-                    {
-                        f.Invoke((MethodInvoker)delegate {
-                            seen = string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text));
-                            f.DialogResult = result;
-                        });
-                    }
-                    Thread.Sleep(50);
-                }
-            });
-            t.Start();
-            return () => { t.Join(); return seen; };
         }
 
         private string Downloaded(string dest)
@@ -233,11 +208,31 @@ namespace tests
         }
 
         [Fact]
+        public void AnUnwritableDestinationIsLeftToRunOnce()
+        {
+            string blocked = Path.Combine(Suite.Temp("blocker", ""), "sub");
+            string dir = Downloaded(blocked);
+            Func<string> reboot = Suite.Answer("MessageBox", DialogResult.No);
+            Menu("idu").DropDownItems[0].PerformClick();
+            Assert.NotNull(reboot());
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true))
+            {
+                string copy = rk.GetValueNames().Select(n => (string)rk.GetValue(n)).Single(v => v.Contains(blocked));
+                Assert.Equal(string.Format("CMD /C COPY \"{0}\\demo 2.0\\0.tmp\" \"{1}\\one.txt\"", iUpdateLib.DownloadDir, blocked), copy);
+                foreach (string n in rk.GetValueNames())
+                    rk.DeleteValue(n);
+            }
+            // No more installs until the reboot.
+            Assert.True(tray.NoIdu);
+            Assert.True(Pump(() => !Menu("idu").Enabled));
+        }
+
+        [Fact]
         public void ForceRedownloadDeletesTheCopiesAndAsksForAQuery()
         {
             string dir = Downloaded("");
             File.WriteAllText(Path.Combine(dir, "two.dat"), "installed");
-            Func<string> warning = Answer("MessageBox", DialogResult.Yes);
+            Func<string> warning = Suite.Answer("MessageBox", DialogResult.Yes);
             Menu("frd").DropDownItems[0].PerformClick();
             Assert.NotNull(warning());
             Assert.False(File.Exists(Path.Combine(dir, "1.tmp")));
@@ -265,16 +260,16 @@ namespace tests
         public void AboutOpensAndExitAsksFirst()
         {
             Start();
-            Func<string> about = Answer("FormAbout", DialogResult.OK);
+            Func<string> about = Suite.Answer("FormAbout", DialogResult.OK);
             Menu("toolStripMenuItem3").PerformClick();
             Assert.Contains("ZALTALIN iUpdate", about());
 
             Quiesce();
-            Func<string> no = Answer("MessageBox", DialogResult.No);
+            Func<string> no = Suite.Answer("MessageBox", DialogResult.No);
             Menu("exitToolStripMenuItem").PerformClick();
             Assert.NotNull(no());
             Assert.False(tray.IsDisposed);
-            Func<string> yes = Answer("MessageBox", DialogResult.Yes);
+            Func<string> yes = Suite.Answer("MessageBox", DialogResult.Yes);
             Menu("exitToolStripMenuItem").PerformClick();
             Assert.NotNull(yes());
             Assert.True(Pump(() => tray.IsDisposed));
