@@ -169,6 +169,12 @@ namespace tests
             Assert.Single(Application.OpenForms.OfType<iUpdateLogin.Browser>());
             browser.Close();
             Assert.True(Pump(() => !tray.TheList["demo"].BrowserOpen));
+
+            // Clicking the balloon opens one for each new version.
+            typeof(Tray).GetMethod("ico_BalloonTipClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray, new object[] { null, EventArgs.Empty });
+            Assert.True(Pump(() => Application.OpenForms.OfType<iUpdateLogin.Browser>().Count() == 2));
+            foreach (Form f in Application.OpenForms.OfType<iUpdateLogin.Browser>().ToList())
+                f.Close();
         }
         [Fact]
         public void CompletedDownloadsAreOfferedForInstallation()
