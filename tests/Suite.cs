@@ -44,9 +44,9 @@ namespace tests
             return path;
         }
 
-        public static void Register(string program, string version, string serial, string localPath = "/tmp")
+        public static void Register(string program, string version, string serial)
         {
-            string ini = Temp(program + ".ini", string.Format("[Ftp]\r\nHost={0}\r\nSSL=0\r\nSN={1}\r\nLocalPath={2}\r\n", HOST, serial, localPath));
+            string ini = Temp(program + ".ini", string.Format("[Ftp]\r\nHost={0}\r\nSSL=0\r\nSN={1}\r\nLocalPath=/tmp\r\n", HOST, serial));
             new iUpdateLib().LibMain(new[] { "add", program, version, ini });
         }
 
@@ -65,7 +65,7 @@ namespace tests
             return done();
         }
 
-        /// <summary>Runs iUpdateMain.Main as the service does, until done() or the time is out.</summary>
+        /// <summary>Runs iUpdateMain.Main as the service does while whileRunning runs, then aborts it.</summary>
         public static void RunService(Action<iUpdateMain> whileRunning)
         {
             iUpdateMain m = new iUpdateMain("iUpdate");
