@@ -24,7 +24,7 @@ namespace tests
         [Fact]
         public void AddReadsTheIniAndSignalsTheService()
         {
-            string ini = Suite.Temp("add.ini", "[Ftp]\r\nHost = updates.example:8080\r\nSSL=1\r\nSN=AB-12\r\nLocalPath=/opt/demo\r\nPriority=7\r\n");
+            string ini = Suite.Temp("Setup/Demo.ini", "[Ftp]\r\nHost = updates.example:8080\r\nSSL=1\r\nSN=AB-12\r\nLocalPath=/opt/demo\r\nPriority=7\r\n");
             new iUpdateLib().LibMain(new[] { "add", "Demo", "1.0", ini });
 
             iUpdateLib.RegClass rc = Registered("demo");

@@ -37,9 +37,8 @@ namespace tests
 
         public static string Temp(string name, string text)
         {
-            string dir = Path.Combine(Path.GetTempPath(), "iupdate-tests");
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, name);
+            string path = Path.Combine(Path.GetTempPath(), "iupdate-tests", name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;
         }

@@ -268,7 +268,9 @@ namespace tests
             Start();
             Func<string> about = Suite.Answer("FormAbout", DialogResult.OK);
             Menu("toolStripMenuItem3").PerformClick();
-            Assert.Contains("ZALTALIN iUpdate", about());
+            string text = about();
+            Assert.Contains("ZALTALIN iUpdate", text);
+            Assert.Matches(@"Version \d+(\.\d+)* OK", text);
 
             Quiesce();
             Func<string> no = Suite.Answer("MessageBox", DialogResult.No);

@@ -518,7 +518,7 @@ namespace com.bratanix
 						}
 						break;
 					case 3:
-						IniFile = t;
+						IniFile = args[i].Trim();
 						result = true;
 						break;
 				}
