@@ -95,7 +95,7 @@ namespace tests
             Directory.CreateDirectory(Path.Combine(staged, "7"));
             Directory.CreateDirectory(Path.Combine(staged, "notes"));
             byte[] big = Enumerable.Range(0, 600000).Select(i => (byte)(i * 7)).ToArray();
-            string bigFile = Path.Combine(Path.GetTempPath(), "iupdate-tests", "big.bin");
+            string bigFile = Suite.Temp("big.bin", "");
             File.WriteAllBytes(bigFile, big);
             string imessage = Path.Combine(Suite.Bin, "imessage.exe");
 

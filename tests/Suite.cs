@@ -27,6 +27,7 @@ namespace tests
         public static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BrataNix");
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
+        public static readonly string TempDir = Path.Combine(Path.GetTempPath(), "iupdate-tests");
 
         public static void Clean()
         {
@@ -37,7 +38,7 @@ namespace tests
 
         public static string Temp(string name, string text)
         {
-            string path = Path.Combine(Path.GetTempPath(), "iupdate-tests", name);
+            string path = Path.Combine(TempDir, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
             return path;

@@ -83,10 +83,10 @@ namespace tests
             return ro;
         }
 
-        private static void Write(string name, params ResponseObject[] ros)
+        private static void Write<T>(string name, params T[] items)
         {
             using (StreamWriter sw = new StreamWriter(Path.Combine(iUpdateLib.FilesDir, name)))
-                new XmlSerializer(typeof(List<ResponseObject>)).Serialize(sw, ros.ToList());
+                new XmlSerializer(typeof(List<T>)).Serialize(sw, items.ToList());
         }
 
         private void Start()
@@ -126,8 +126,7 @@ namespace tests
             no.ro = Offer("demo", "2.0");
             no.BrowserOpen = true;
             no.Notifications = 2;
-            using (StreamWriter sw = new StreamWriter(Path.Combine(iUpdateLib.FilesDir, "TheList.xml")))
-                new XmlSerializer(typeof(List<NotificationObject>)).Serialize(sw, new List<NotificationObject> { no });
+            Write("TheList.xml", no);
 
             Start();
             Assert.True(Pump(() => !tray.Visible && Field<NotifyIcon>("ico").Visible));
@@ -189,10 +188,10 @@ namespace tests
         [Fact]
         public void InstallCopiesTheFilesRunsExecAndIsDoneOnceRegistered()
         {
-            string dest = Path.Combine(Path.GetTempPath(), "iupdate-tests", "dest");
+            string dest = Path.Combine(Suite.TempDir, "dest");
             if (Directory.Exists(dest))
                 Directory.Delete(dest, true);
-            string ran = Path.Combine(Path.GetTempPath(), "iupdate-tests", "ran");
+            string ran = Path.Combine(Suite.TempDir, "ran");
             File.Delete(ran);
             string script = Suite.Temp("setup.sh", "#!/bin/sh\necho done > " + ran + "\n");
             System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
