@@ -39,11 +39,13 @@ def query_answer(q, host):
         if i < len(serials) and serials[i] in entry["serials"]:
             lines.append("LICENSE[%d]=%s" % (i, entry["license"]))
             for k, fd in enumerate(entry["files"]):
-                lines.append("URL[%d][%d]=http://%s/data/%s" % (i, k, host, urllib.parse.quote(fd["data"])))
-                lines.append("FILE[%d][%d]=%s" % (i, k, fd["name"]))
+                # "single": the one-file form, with no file index: URL[i]=...
+                at = "[%d]" % i if entry.get("single") else "[%d][%d]" % (i, k)
+                lines.append("URL%s=http://%s/data/%s" % (at, host, urllib.parse.quote(fd["data"])))
+                lines.append("FILE%s=%s" % (at, fd["name"]))
                 if fd.get("dest"):
-                    lines.append("DEST[%d][%d]=%s" % (i, k, fd["dest"]))
-                lines.append("DATE[%d][%d]=%s" % (i, k, fd["date"]))
+                    lines.append("DEST%s=%s" % (at, fd["dest"]))
+                lines.append("DATE%s=%s" % (at, fd["date"]))
             for j, cmd in enumerate(entry.get("exec", [])):
                 lines.append("EXEC[%d][%d]=%s" % (i, j, cmd))
     if not q.get("pcid", [""])[0]:

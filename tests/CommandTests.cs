@@ -89,6 +89,24 @@ namespace tests
         }
 
         [Fact]
+        public void ARegistryFileOfAnotherFormIsStartedAnewAndOneThatCantBeWrittenIsReported()
+        {
+            string registry = Path.Combine(iUpdateLib.RootDir, "iUpdate.xml");
+            File.WriteAllText(registry, "<?xml version=\"1.0\"?>\r\n<Programs />\r\n");
+            Suite.Register("demo", "1.0", "AB-12");
+            Assert.NotNull(Registered("demo"));
+
+            File.Delete(registry);
+            Directory.CreateDirectory(registry);
+            string signal = Path.Combine(iUpdateLib.FilesDir, "$$$1.TMP");
+            File.Delete(signal);
+            Func<string> box = Suite.Answer("MessageBox", System.Windows.Forms.DialogResult.OK);
+            Suite.Register("demo", "1.0", "AB-12");
+            Assert.Contains("Cannot save registration", box());
+            Assert.False(File.Exists(signal));
+        }
+
+        [Fact]
         public void ImessageStagesANumberedFolderWithPiecesAndDescription()
         {
             string staged = Path.Combine(Suite.Root, "imessage");

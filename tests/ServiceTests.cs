@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Microsoft.Win32;
 using com.bratanix;
 using Xunit;
@@ -66,6 +68,54 @@ namespace tests
                     Assert.True(Suite.WaitFor(() => !File.Exists(signal) && Suite.Files("new*.xml").Length == 1));
                 }
             });
+
+            // A marker that can't be deleted yet is tried again, and goes once it can.
+            File.Create(p1).Close();
+            string marker = Path.Combine(Suite.Root, "iUpdate Files", "$$$1.TMP");
+            Process.Start("chattr", "+i \"" + marker + "\"").WaitForExit();
+            Suite.RunService(m => {
+                try
+                {
+                    Thread.Sleep(1000);
+                    Assert.True(File.Exists(p1));
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i \"" + marker + "\"").WaitForExit();
+                }
+                Assert.True(Suite.WaitFor(() => !File.Exists(p1)));
+            });
+        }
+
+        [Fact]
+        public void ResponsesAreReadForTheirOwnProgramAndPlacedInItsFolders()
+        {
+            string demo = Path.Combine(Suite.TempDir, "demo"), tool = Path.Combine(Suite.TempDir, "tool"), elsewhere = Path.Combine(Suite.TempDir, "elsewhere");
+            foreach (string d in new[] { demo, tool, elsewhere })
+                if (Directory.Exists(d))
+                    Directory.Delete(d, true);
+            // demo is installed at the version offered, so the query leaves it out: single is
+            // prog[0] and tool prog[1].
+            Suite.Register("demo", "2.0", "DEMO-LICENSED", demo);
+            Suite.Register("single", "1.0", "SINGLE-LICENSED");
+            Suite.Register("tool", "1.0", "TOOL-LICENSED", tool);
+            ResponseObject installed = new ResponseObject();
+            installed.BaseUrl = "http://" + Suite.HOST;
+            installed.Program = "demo";
+            installed.Version = "2.0";
+            List<QueryResult> lqr = iUpdateLib.GetListOfQueryResults();
+            installed.SetState(lqr, QueryState.DONE_INSTALLED);
+            iUpdateLib.SaveListOfQueryResults(lqr);
+
+            Suite.RunService(m => Assert.True(Suite.WaitFor(() => Suite.Files("cmp*.xml").Length == 1
+                && Suite.Read<List<ResponseObject>>(Suite.Files("cmp*.xml")[0]).Count == 2)));
+
+            // URL[0]=..., FILE[0]=...: the one-file form.
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Suite.Stubs, "data/one.txt")), File.ReadAllBytes(Path.Combine(iUpdateLib.DownloadDir, "single 1.2", "0.tmp")));
+            // %PROG is tool's own folder; a destination outside its folders is not made.
+            Assert.True(Directory.Exists(Path.Combine(tool, "bin")));
+            Assert.False(Directory.Exists(Path.Combine(demo, "bin")));
+            Assert.False(Directory.Exists(elsewhere));
         }
 
         [Fact]
@@ -122,6 +172,17 @@ namespace tests
             Assert.Equal("first", File.ReadAllText(Path.Combine(msg, "0_a.txt")));
             Assert.Equal("second", File.ReadAllText(Path.Combine(msg, "1_b.txt")));
             Assert.Contains("userid=bob\nmessage=nothing\n", File.ReadAllText(Path.Combine(StoredMessage(empty), "fields.txt")));
+        }
+
+        [Fact]
+        public void AnUploadToAServerThatRefusesReportsItAndClosesTheFile()
+        {
+            string file = Suite.Temp("upload.txt", "data");
+            iFormSend ifs = new iFormSend("http://127.0.0.1:1/myweb/imessage.php", new System.Collections.Specialized.NameValueCollection());
+            ifs.AddFile("USRFILE", file);
+            Assert.Null(ifs.ExecuteStr());
+            Assert.StartsWith("Connection failed", ifs.message);
+            new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
         [Fact]

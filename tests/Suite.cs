@@ -44,9 +44,9 @@ namespace tests
             return path;
         }
 
-        public static void Register(string program, string version, string serial)
+        public static void Register(string program, string version, string serial, string localPath = "/tmp")
         {
-            string ini = Temp(program + ".ini", string.Format("[Ftp]\r\nHost={0}\r\nSSL=0\r\nSN={1}\r\nLocalPath=/tmp\r\n", HOST, serial));
+            string ini = Temp(program + ".ini", string.Format("[Ftp]\r\nHost={0}\r\nSSL=0\r\nSN={1}\r\nLocalPath={2}\r\n", HOST, serial, localPath));
             new iUpdateLib().LibMain(new[] { "add", program, version, ini });
         }
 

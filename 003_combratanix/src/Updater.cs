@@ -406,6 +406,8 @@ public class iFormSend
             catch (Exception e)
             {
                 message = e.Message;
+                foreach (System.IO.FileStream f in fso)
+                    f.Close();
                 return false;
             }
             fso.Add(fs);
@@ -434,49 +436,62 @@ public class iFormSend
 
         // Sent as a single multipart request body. The Timeout stays at the HttpWebRequest default
         // here, unlike post_vars_only.
-        System.IO.Stream requestStream = webrq.GetRequestStream();
-        requestStream.Write(aq1, 0, aq1.Length);
-
-        byte[] readbuf = new byte[4096];
-        int howmuch = 0, iz = 0; ;
-
-        // Files are walked in the same key order as the first pass, so fso[iz] is the stream
-        // opened for this key.
-        foreach (string xkey in files.Keys)
+        System.IO.Stream requestStream = null;
+        try
         {
-            System.IO.FileStream fs = (System.IO.FileStream)fso[iz++];
-            string fname = files.Get(xkey);
-
-            sb.Length = 0;
-            sb.Append("--" + boundary + "\r\n");
-            sb.Append("Content-Disposition: form-data; name=\"" + xkey + "\"; filename=\"");
-            sb.Append(fname);
-            sb.Append("\"\r\n");
-            sb.Append("Content-Type: application/octet-stream\r\n\r\n");
-
-            s1 = sb.ToString();
-            aq1 = enc1.GetBytes(s1);
+            requestStream = webrq.GetRequestStream();
             requestStream.Write(aq1, 0, aq1.Length);
 
-            try 
+            byte[] readbuf = new byte[4096];
+            int howmuch = 0, iz = 0; ;
+
+            // Files are walked in the same key order as the first pass, so fso[iz] is the stream
+            // opened for this key.
+            foreach (string xkey in files.Keys)
             {
-                // If a read fails partway, the body ends up shorter than ContentLength and the
-                // upload cannot complete properly.
-                while ((howmuch = fs.Read(readbuf, 0, readbuf.Length)) != 0)
-                    requestStream.Write(readbuf, 0, howmuch);
-            } 
-            catch (Exception)
-            {
+                System.IO.FileStream fs = (System.IO.FileStream)fso[iz++];
+                string fname = files.Get(xkey);
+
+                sb.Length = 0;
+                sb.Append("--" + boundary + "\r\n");
+                sb.Append("Content-Disposition: form-data; name=\"" + xkey + "\"; filename=\"");
+                sb.Append(fname);
+                sb.Append("\"\r\n");
+                sb.Append("Content-Type: application/octet-stream\r\n\r\n");
+
+                s1 = sb.ToString();
+                aq1 = enc1.GetBytes(s1);
+                requestStream.Write(aq1, 0, aq1.Length);
+
+                try 
+                {
+                    // A read that fails partway ends the upload below: the body would be shorter
+                    // than ContentLength.
+                    while ((howmuch = fs.Read(readbuf, 0, readbuf.Length)) != 0)
+                        requestStream.Write(readbuf, 0, howmuch);
+                } 
+                catch (Exception)
+                {
+                    throw;
+                }
+                fs.Close();
+
+                s1 = "\r\n";
+                aq1 = enc1.GetBytes(s1);
+                requestStream.Write(aq1, 0, aq1.Length);
             }
-            fs.Close();
 
-            s1 = "\r\n";
-            aq1 = enc1.GetBytes(s1);
-            requestStream.Write(aq1, 0, aq1.Length);
+            requestStream.Write(aq3, 0, aq3.Length);
+            requestStream.Close();
         }
-
-        requestStream.Write(aq3, 0, aq3.Length);
-        requestStream.Close();
+        catch (Exception e)
+        {
+            message = (requestStream == null ? "Connection failed: " : "Could not send data: ") + e.Message;
+            webrq.Abort();
+            foreach (System.IO.FileStream f in fso)
+                f.Close();
+            return false;
+        }
 
         return true;
     }
@@ -615,6 +630,8 @@ public class iFormSend
         catch (Exception e2)
         {
             message = e2.Message;
+            rds.Close();
+            webrs.Close();
             return null;
         }
     }
@@ -671,6 +688,7 @@ public class iFormSend
         catch (Exception e2)
         {
             message = e2.Message;
+            rds.Close();
             return -1;
         }
     }

@@ -38,7 +38,7 @@ namespace com.bratanix
 					if (!Directory.Exists(path)) {
 						Directory.CreateDirectory(path);
 					}
-					PermitEveryone(path);
+					PermitEveryone(path, true);
 				}
 				catch {
 				}
@@ -179,7 +179,8 @@ namespace com.bratanix
 					fs = GetFS(iUpdateLib.RETRIES, iUpdateLib.DELAY, QSFILE, FileMode.Create, FileAccess.Write, FileShare.None);
 					xs = new XmlSerializer(typeof(List<QueryResult>));
 					xs.Serialize(fs, lqr);
-				} catch {
+				} catch (Exception ex) {
+					MyLog(String.Format("Cannot save file {0}\nException: {1}", QSFILE, ex.Message));
 				} finally {
 					if (fs != null) {
 						fs.Close();
@@ -230,19 +231,28 @@ namespace com.bratanix
 			return lqr;
 		}
 
-		private static FileSystemAccessRule EveryoneRule = null;
+		private static FileSystemAccessRule EveryoneRule = null, EveryoneReadRule = null;
 		public static void PermitEveryone(string file_or_dir) {
+			PermitEveryone(file_or_dir, false);
+		}
+		/// <summary>
+		/// Lets every user change the shared data (the tray writes and deletes it), but not its rights
+		/// or owner; readOnly lets them only read it, as for the root folder and the registry file.
+		/// </summary>
+		public static void PermitEveryone(string file_or_dir, bool readOnly) {
 			try {
 				if (EveryoneRule == null) {
-					EveryoneRule = new FileSystemAccessRule("Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
+					EveryoneRule = new FileSystemAccessRule("Everyone", FileSystemRights.Modify | FileSystemRights.DeleteSubdirectoriesAndFiles, AccessControlType.Allow);
+					EveryoneReadRule = new FileSystemAccessRule("Everyone", FileSystemRights.ReadAndExecute, AccessControlType.Allow);
 				}
+				FileSystemAccessRule rule = readOnly ? EveryoneReadRule : EveryoneRule;
 				if (File.Exists(file_or_dir)) {
 					FileSecurity fs = File.GetAccessControl(file_or_dir);
-					fs.AddAccessRule(EveryoneRule);
+					fs.AddAccessRule(rule);
 					File.SetAccessControl(file_or_dir, fs);
 				} else if (Directory.Exists(file_or_dir)) {
 					DirectorySecurity ds = Directory.GetAccessControl(file_or_dir);
-					ds.AddAccessRule(EveryoneRule);
+					ds.AddAccessRule(rule);
 					Directory.SetAccessControl(file_or_dir, ds);
 				}
 			} catch {
@@ -293,7 +303,7 @@ namespace com.bratanix
 			} finally {
 				if (xtr != null) {
 					xtr.Close();
-					iUpdateLib.PermitEveryone(FilePath);
+					iUpdateLib.PermitEveryone(FilePath, true);
 				}
 			}
 			return result;
@@ -355,7 +365,9 @@ namespace com.bratanix
 				}
 			}
 			if (Action != ActionEnum.Unknown) {
-				RegisterProgram();
+				if (!RegisterProgram()) {
+					return;
+				}
 
 				if (Action == ActionEnum.Add || Action == ActionEnum.Update) {
 					// Signal new version and perform updates
@@ -368,7 +380,8 @@ namespace com.bratanix
 
 		public const int RETRIES = 3;
 		public const int DELAY = 500;
-		private void RegisterProgram() {
+		private bool RegisterProgram() {
+			bool result = true;
 			FileStream fs = null;
 			XmlSerializer xs = new XmlSerializer(typeof(List<RegClass>));
 			List<RegClass> lrc = null;
@@ -384,6 +397,8 @@ namespace com.bratanix
 					XmlTextReader xtr = new XmlTextReader(fs);
 					if (xs.CanDeserialize(xtr)) {
 						lrc = (List<RegClass>)xs.Deserialize(xtr);
+					} else {
+						lrc = new List<RegClass>();
 					}
 				} catch {
 					lrc = new List<RegClass>();
@@ -419,12 +434,15 @@ namespace com.bratanix
 					fs.SetLength(0);
 					xs.Serialize(fs, lrc);
 				}
-			} catch {
+			} catch (Exception ex) {
+				MessageBox.Show(String.Format("Cannot save registration: {0}", ex.Message), "Error!");
+				result = false;
 			} finally {
 				if (fs != null) {
 					fs.Close();
 				}
 			}
+			return result;
 		}
 
 		private bool LoadIni() {

@@ -97,7 +97,7 @@ namespace com.bratanix {
         private int pollqs = DEF_POLL_QS, pollchk = DEF_POLL_CHK, pollmsg = DEF_POLL_MSG;
         private List<System.Net.WebClient> wcl = new List<System.Net.WebClient>();
         private string ServiceName;
-        private System.Threading.Timer QueryTimer;
+        private System.Threading.Timer QueryTimer, CheckTimer, MsgTimer, tmrMsg;
         private IBackgroundCopyManager bcm;
         private System.Net.OpenReadCompletedEventHandler orceh;
         private AutoResetEvent[] autoEvents = new AutoResetEvent[] {
@@ -129,8 +129,8 @@ namespace com.bratanix {
             Init();
             RegisterMyself();
 
-            System.Threading.Timer CheckTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnCheckTimer));
-            System.Threading.Timer MsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnMsgTimer));
+            this.CheckTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnCheckTimer));
+            this.MsgTimer = new System.Threading.Timer(new System.Threading.TimerCallback(this.OnMsgTimer));
             this.QueryTimer.Change(0, this.pollqs);
             CheckTimer.Change(0, this.pollchk);
             MsgTimer.Change(0, this.pollmsg);
@@ -170,7 +170,10 @@ namespace com.bratanix {
                 }
                 Thread.Sleep(MONITOR_DELAY);
             }
-            while(wcl.Count > 0 && wcl[0] != null) wcl[0].CancelAsync();
+            lock(wcl) {
+                foreach(System.Net.WebClient wc in wcl) { wc.CancelAsync(); }
+            }
+            while(wcl.Count > 0) { Thread.Sleep(MONITOR_DELAY); }
             System.Threading.WaitHandle.WaitAll(this.autoEvents, FINISH_DELAY);
         }
         #endregion
@@ -181,19 +184,24 @@ namespace com.bratanix {
             while(!Monitor.TryEnter(this.locking[1], MONITOR_DELAY)) {
                 ;
             }
-            if(File.Exists(p1)) {
-                this.QueryServerFlag = true;
-                File.Delete(p1);
+            try {
+                if(File.Exists(p1)) {
+                    this.QueryServerFlag = true;
+                    File.Delete(p1);
+                }
+                if(File.Exists(p2)) {
+                    this.tmrMsg = new Timer(new TimerCallback(this.OnCheckMsgTimer));
+                    this.QueryTimer.Change(0, 10 * 60 * 1000); // evry 10 min for 1 hr
+                    this.tmrMsg.Change(60 * 60 * 1000, -1);
+                    File.Delete(p2);
+                }
+            } catch {
+                // a marker that can't be deleted yet is seen again on the next round
+            } finally {
+                Monitor.Exit(this.locking[1]);
+                this.autoEvents[1].Set();
+                CheckForMessagesFromClient = true;
             }
-            if(File.Exists(p2)) {
-                Timer tmrMsg = new Timer(new TimerCallback(this.OnCheckMsgTimer));
-                this.QueryTimer.Change(0, 10 * 60 * 1000); // evry 10 min for 1 hr
-                tmrMsg.Change(60 * 60 * 1000, -1);
-                File.Delete(p2);
-            }
-            Monitor.Exit(this.locking[1]);
-            this.autoEvents[1].Set();
-            CheckForMessagesFromClient = true;
         }
 
         private void OnMsgTimer(Object o) {
@@ -386,11 +394,26 @@ namespace com.bratanix {
             string d = DoParsing(ro, i, Using.Dest, reg);
             if(!Directory.Exists(d)) {
                 try {
+                    if(!InFolders(d, reg)) { return null; }
                     Directory.CreateDirectory(d);
                     iUpdateLib.PermitEveryone(d);
                 } catch { d = null; }
             }
             return d;
+        }
+
+        // Folders are made only inside those that %TEMP, %WIN32 and %PROG name
+        private bool InFolders(string path, iUpdateLib.RegClass reg) {
+            char sep = Path.DirectorySeparatorChar;
+            try {
+                string full = Path.GetFullPath(path.Replace('\\', sep)).TrimEnd(sep) + sep;
+                foreach(string f in new string[] { iUpdateLib.TempDir, Environment.GetFolderPath(Environment.SpecialFolder.System), reg.LocalPath }) {
+                    if(!string.IsNullOrEmpty(f) && full.StartsWith(Path.GetFullPath(f.Replace('\\', sep)).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase)) {
+                        return true;
+                    }
+                }
+            } catch { }
+            return false;
         }
 
         private enum Using { Dest, Exec };
@@ -420,6 +443,12 @@ namespace com.bratanix {
             string dest = null;
             foreach(KeyValuePair<int,ResponseObject> kvp in d) {
                 ResponseObject ro = kvp.Value;
+                // the index counts only the programs that went into the query: find the entry by name
+                iUpdateLib.RegClass rc = null;
+                foreach(iUpdateLib.RegClass r in reg) {
+                    if(r.Program == ro.Program) { rc = r; break; }
+                }
+                if(rc == null) { tbr.Add(kvp.Key); continue; }
 
                 for(int i = ro.Data.Count - 1; i >= 0; i--) {
                     if(ro.Data[i].Url == null || ro.Data[i].Url.Trim() == string.Empty) {
@@ -428,7 +457,7 @@ namespace com.bratanix {
                     else {
                         dest = null;
                         if(!string.IsNullOrEmpty(ro.Data[i].Dest)) {
-                            dest = ParseAndCreateDestination(ro, i, reg[kvp.Key]);
+                            dest = ParseAndCreateDestination(ro, i, rc);
                         }
                         if(dest != null) { ro.Data[i].Dest = dest; }
                         if(dest != null) {
@@ -441,10 +470,10 @@ namespace com.bratanix {
                 }
 
                 for(int i = ro.Exec.Count - 1; i >= 0; i--) {
-                    dest = DoParsing(ro, i, Using.Exec, reg[kvp.Key]);
+                    dest = DoParsing(ro, i, Using.Exec, rc);
                     if(dest != null) { ro.Exec[i] =  dest; }
                     string ed = Path.GetDirectoryName(ro.Exec[i]);
-                    if(!string.IsNullOrEmpty(ed)) {
+                    if(!string.IsNullOrEmpty(ed) && InFolders(ed, rc)) {
                         try {
                             Directory.CreateDirectory(ed);
                             iUpdateLib.PermitEveryone(ed);
@@ -543,11 +572,16 @@ namespace com.bratanix {
             while(!Monitor.TryEnter(locking[3], MONITOR_DELAY)) {
                 ;
             }
-            if(!this.Abort) {
-                CheckBITSDownloads_Inner(forBITS);
+            try {
+                if(!this.Abort) {
+                    CheckBITSDownloads_Inner(forBITS);
+                }
+            } catch(Exception e) {
+                iUpdateLib.MyLog("Exception in CheckBITSDownloads(): " + e.Message);
+            } finally {
+                Monitor.Exit(locking[3]);
+                autoEvents[3].Set();
             }
-            Monitor.Exit(locking[3]);
-            autoEvents[3].Set();
         }
 
         void CheckBITSDownloads_Inner(Dictionary<string,ResponseObject>forBITS) {
@@ -867,6 +901,7 @@ namespace com.bratanix {
                 qst = QueryState.Downloading;
             } else {
                 CancelEx(job);
+                job = null;
                 qst = QueryState.Initial;
             }
             kvp.Value.SetState(lqr, qst);
@@ -950,7 +985,7 @@ namespace com.bratanix {
                             //find value
                             if(tmps.Length >= 2) {
                                 s2 = tmps[1].Trim();
-                                int.TryParse(s2, out uport);
+                                if(!int.TryParse(s2, out uport)) { uport = -1; }
                             }
                             else { s2 = string.Empty; }
 
@@ -1157,7 +1192,7 @@ namespace com.bratanix {
                             try {
                                 Microsoft.Win32.RegistryKey rko = rk.OpenSubKey(k1, true);
                                 if(rko == null) { rko = rk.CreateSubKey(k1); }
-                                if(rko != null) { rko.SetValue("PCID", arr[i].Substring(5)); }
+                                if(rko != null) { rko.SetValue("PCID", arr[i].Substring(5)); rko.Close(); }
                             } catch(Exception ex) {
                                 iUpdateLib.MyLog("iMessage", ex.Message, EventLogEntryType.Error);
                             }
@@ -1249,8 +1284,9 @@ namespace com.bratanix {
             try {
                 Microsoft.Win32.RegistryKey rko = pd.rk.OpenSubKey(pd.k1);
                 if(rko != null) {
-                    object v = rko.GetValue("PCID", "0");
+                    object v = rko.GetValue("PCID");
                     pd.pcid = (string)v;
+                    rko.Close();
                 }
             }
             catch(Exception ex) {
