@@ -119,6 +119,15 @@ namespace tests
         }
 
         [Fact]
+        public void AStopRightAfterTheStartEndsTheWorker()
+        {
+            iUpdate service = new iUpdate();
+            typeof(iUpdate).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+            typeof(iUpdate).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            Assert.True(Suite.WaitFor(() => Suite.Log().Contains("Service stopped")));
+        }
+
+        [Fact]
         public void LicensedUpdateIsDownloadedAndHandedToTheTray()
         {
             Suite.Register("demo", "1.0", "DEMO-LICENSED");

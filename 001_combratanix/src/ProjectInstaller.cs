@@ -31,7 +31,7 @@ namespace com.bratanix {
             this.iUpdateProcessInstaller.Password = null;
             this.iUpdateProcessInstaller.Username = null;
             this.iUpdateInstaller.DisplayName = "Fabrikam iUpdate";
-            this.iUpdateInstaller.ServiceName = "Fabrikam iUpdate";
+            this.iUpdateInstaller.ServiceName = "iUpdate";
             this.iUpdateInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             this.Installers.AddRange(new System.Configuration.Install.Installer[] {this.iUpdateProcessInstaller,this.iUpdateInstaller});
         }

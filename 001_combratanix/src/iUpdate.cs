@@ -7,6 +7,7 @@ using System.ComponentModel;
 namespace com.bratanix {
     public class iUpdate : ServiceBase {
         private iUpdateMain ssrv;
+        private bool stopping;
         private System.ComponentModel.IContainer components;
         private System.ComponentModel.BackgroundWorker bg;
 
@@ -21,7 +22,8 @@ namespace com.bratanix {
         }
 
         protected override void OnStop() {
-            ssrv.Abort = true; // Ask the worker to terminate just in case
+            stopping = true; // a worker that has not built ssrv yet reads this
+            if (ssrv != null) { ssrv.Abort = true; } // Ask the worker to terminate just in case
             // 25 polls of 200 ms give the five-second limit; after that OnStop returns even if the
             // worker is still busy.
             int counter = 0;
@@ -36,11 +38,13 @@ namespace com.bratanix {
             try {
                 iUpdateLib.MyLog(ServiceName,"Service started",EventLogEntryType.Information);
                 ssrv = new iUpdateMain(ServiceName);
+                if (stopping) { ssrv.Abort = true; }
                 ssrv.Main();
                 iUpdateLib.MyLog(ServiceName,"Service stopped",EventLogEntryType.Information);
             } catch(Exception exc) {
                 // Exceptions are logged and not rethrown, so the worker finishes normally.
-                iUpdateLib.MyLog(ServiceName,String.Format("Exception: {0}",exc.Message),EventLogEntryType.Information);
+                iUpdateLib.MyLog(ServiceName,String.Format("Exception: {0}",exc.Message),EventLogEntryType.Error);
+                Stop(); // the service does nothing more: don't leave it reported as running
             }
         }
 
