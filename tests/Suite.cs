@@ -105,28 +105,30 @@ namespace tests
         }
 
         /// <summary>
-        /// Answers the next dialog whose type name contains typeName, from another thread, while
-        /// the test's own call waits in it; returns what the dialog said.
+        /// Answers the next dialogs whose type name contains typeName, one result each, from another
+        /// thread, while the test's own call waits in them; returns what the dialogs said.
         /// </summary>
-        public static Func<string> Answer(string typeName, DialogResult result)
+        public static Func<string> Answer(string typeName, params DialogResult[] results)
         {
             string seen = null;
             Thread t = new Thread(() => {
                 DateTime end = DateTime.Now.AddSeconds(20);
-                while (seen == null && DateTime.Now < end)
+                Form last = null;
+                for (int n = 0; n < results.Length && DateTime.Now < end; Thread.Sleep(50))
                 {
-                    Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name.Contains(typeName) && x.Visible);
+                    Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != last && x.GetType().Name.Contains(typeName) && x.Visible);
                     if (f != null)
                     {
+                        DialogResult result = results[n++];
                         f.Invoke((MethodInvoker)delegate {
                             // The texts it holds: its caption, its controls', and its message.
-                            seen = string.Join(" ", new[] { f.Text }.Concat(f.Controls.Cast<Control>().Select(c => c.Text))
+                            seen += string.Join(" ", new[] { f.Text }.Concat(f.Controls.Cast<Control>().Select(c => c.Text))
                                 .Concat(f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
                                     .Where(x => x.FieldType == typeof(string)).Select(x => (string)x.GetValue(f))));
                             f.DialogResult = result;
                         });
+                        last = f;
                     }
-                    Thread.Sleep(50);
                 }
             });
             t.Start();

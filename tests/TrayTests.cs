@@ -175,6 +175,24 @@ namespace tests
             foreach (Form f in Application.OpenForms.OfType<iUpdateLogin.Browser>().ToList())
                 f.Close();
         }
+
+        [Fact]
+        public void ANewFileStillBeingWrittenIsReadOnALaterPoll()
+        {
+            Suite.Register("demo", "1.0", "X");
+            Write("new1.xml", Offer("demo", "2.0"));
+            string news = Path.Combine(iUpdateLib.FilesDir, "new1.xml"), list = Path.Combine(iUpdateLib.FilesDir, "TheList.xml");
+            using (new FileStream(news, FileMode.Open, FileAccess.Write, FileShare.None))
+            {
+                Start();
+                Assert.True(Pump(() => File.Exists(list)));
+                File.Delete(list);
+                Assert.True(Pump(() => File.Exists(list)));
+                Assert.True(File.Exists(news));
+            }
+            Assert.True(Pump(() => Menu("snv").DropDownItems.Count == 1));
+            Assert.False(File.Exists(news));
+        }
         [Fact]
         public void CompletedDownloadsAreOfferedForInstallation()
         {
@@ -213,13 +231,41 @@ namespace tests
         }
 
         [Fact]
+        public void AnInstalledUpdateWhoseFolderIsGoneIsStillDone()
+        {
+            string dir = Downloaded("");
+            Quiesce();
+            Directory.Delete(dir, true);
+            new iUpdateLib().LibMain(new[] { "update", "demo", "2.0" });
+            Field<System.Windows.Forms.Timer>("t1").Enabled = true;
+            Assert.True(Pump(() => Suite.State("demo").State == QueryState.DONE_INSTALLED && !tray.TheList.ContainsKey("demo")));
+        }
+
+        [Fact]
+        public void ACopyThatCantBeDeferredFailsTheInstallAndRunsNothing()
+        {
+            string ran = Path.Combine(Suite.TempDir, "ran");
+            File.Delete(ran);
+            string script = Suite.Temp("setup.sh", "#!/bin/sh\necho done > " + ran + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+            // The copy can't be made, and a path with a quote can't be left to RunOnce.
+            Downloaded(Path.Combine(Suite.Temp("blocker", ""), "a \"b\""));
+            tray.TheList["demo"].ro.Exec.Add(script);
+            Func<string> error = Suite.Answer("MessageBox", DialogResult.OK);
+            Menu("idu").DropDownItems[0].PerformClick();
+            Assert.Contains("δεν ολοκληρώθηκε", error());
+            Assert.False(File.Exists(ran));
+        }
+
+        [Fact]
         public void AnUnwritableDestinationIsLeftToRunOnce()
         {
             string blocked = Path.Combine(Suite.Temp("blocker", ""), "sub");
             string dir = Downloaded(blocked);
-            Func<string> reboot = Suite.Answer("MessageBox", DialogResult.No);
+            // Yes to the reboot: this machine refuses it, and says so.
+            Func<string> reboot = Suite.Answer("MessageBox", DialogResult.Yes, DialogResult.OK);
             Menu("idu").DropDownItems[0].PerformClick();
-            Assert.NotNull(reboot());
+            Assert.Contains("Η επανεκκίνηση απέτυχε", reboot());
             using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true))
             {
                 string copy = rk.GetValueNames().Select(n => (string)rk.GetValue(n)).Single(v => v.Contains(blocked));

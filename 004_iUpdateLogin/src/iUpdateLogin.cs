@@ -85,6 +85,21 @@ public partial class iUpdateLogin : Form {
     [DllImport("User32.dll", EntryPoint="ExitWindowsEx", SetLastError=true)]
     static extern bool ExitWindowEx(uint uFlags, uint dwReason);
 
+    [StructLayout(LayoutKind.Sequential, Pack=1)]
+    private struct TokPriv1Luid {
+        public int Count;
+        public long Luid;
+        public int Attr;
+    }
+    [DllImport("advapi32.dll", SetLastError=true)]
+    static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
+    [DllImport("advapi32.dll", SetLastError=true)]
+    static extern bool LookupPrivilegeValue(string host, string name, ref long pluid);
+    [DllImport("advapi32.dll", SetLastError=true)]
+    static extern bool AdjustTokenPrivileges(IntPtr htok, bool disall, ref TokPriv1Luid newst, int len, IntPtr prev, IntPtr relen);
+    [DllImport("kernel32.dll")]
+    static extern bool CloseHandle(IntPtr h);
+
     protected override void WndProc(ref Message m) {
         if(m.Msg== WM_QUERYENDSESSION) {
             systemShutdown= true;
@@ -116,7 +131,10 @@ public partial class iUpdateLogin : Form {
                     TimeBetweenNotifications= Convert.ToInt32((string)o);
                 } catch {}
             }
-        } catch {}
+        } catch {
+        } finally {
+            if(k!= null) k.Close();
+        }
     }
 
     public void LoadTheList() {
@@ -177,7 +195,8 @@ public partial class iUpdateLogin : Form {
         try {
             while(!bg.CancellationPending) {
                 if(Poll) {
-                    DoPoll();
+                    // the poll changes the menus, the icon and TheList, which belong to the form's thread
+                    Invoke(new MethodInvoker(DoPoll));
                 }
                 Application.DoEvents();
                 Thread.Sleep(200);
@@ -305,7 +324,7 @@ public partial class iUpdateLogin : Form {
                     } else {
                         string so= string.Format("{0}\\{1} {2}", iUpdateLib.DownloadDir,
                            o.Value.ro.Program, o.Value.ro.Version).Trim();
-                        Directory.Delete(so, true);
+                        if(Directory.Exists(so)) Directory.Delete(so, true);
                         List<QueryResult> lqr= iUpdateLib.GetListOfQueryResults();
                         o.Value.ro.SetState(lqr, QueryState.DONE_INSTALLED);
                         iUpdateLib.SaveListOfQueryResults(lqr);
@@ -569,44 +588,43 @@ public partial class iUpdateLogin : Form {
                 }
             }
         }
-        if(!failed) {
-            if(deferred) {
-                // we have file conflict, deal with it
-                for(k= 0; k< no.ro.Exec.Count; k++) {
-                    if(!AddRebootAction(no.ro.Exec[k])) {
-                        failed= true;
-                        break;
-                    }
+        if(failed || deferred) {
+            // we have file conflict, deal with it; a copy that could not be deferred fails the install
+            for(k= 0; !failed && k< no.ro.Exec.Count; k++) {
+                if(!AddRebootAction(no.ro.Exec[k])) {
+                    failed= true;
+                    break;
                 }
-                if(!failed) {
-                    DialogResult dr= MessageBox.Show("Η αντιγραφή των αρχείων απέτυχε.\n"+
-                        "Θα επαναληφθεί κατά την επανεκκίνηση του συστήματος.\n"+
-                        "Επίσης μέχρι τότε δεν επιτρέπεται εγκατάσταση νέων ενημερώσεων.\n"+
-                        "Θέλετε να κάνετε επανεκκίνηση τώρα;", "ΛΑΘΟΣ",
-                        MessageBoxButtons.YesNo, MessageBoxIcon.Error,
-                        MessageBoxDefaultButton.Button1);
-                    NoIdu= true;
-                    FillMenus();
-                    if(dr== DialogResult.Yes) {
-                        RebootNow();
-                    }
-                } else {
-                    MessageBox.Show("Η εγκατάσταση αντιμετώπισε σοβαρό πρόβλημα "+
-                        "και δεν ολοκληρώθηκε.\nΕπικοινωνήστε άμεσα με τον προμηθευτή σας.",
-                        "ΛΑΘΟΣ");
-                }
-                return;
             }
+            if(!failed) {
+                DialogResult dr= MessageBox.Show("Η αντιγραφή των αρχείων απέτυχε.\n"+
+                    "Θα επαναληφθεί κατά την επανεκκίνηση του συστήματος.\n"+
+                    "Επίσης μέχρι τότε δεν επιτρέπεται εγκατάσταση νέων ενημερώσεων.\n"+
+                    "Θέλετε να κάνετε επανεκκίνηση τώρα;", "ΛΑΘΟΣ",
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Error,
+                    MessageBoxDefaultButton.Button1);
+                NoIdu= true;
+                FillMenus();
+                if(dr== DialogResult.Yes) {
+                    RebootNow();
+                }
+            } else {
+                MessageBox.Show("Η εγκατάσταση αντιμετώπισε σοβαρό πρόβλημα "+
+                    "και δεν ολοκληρώθηκε.\nΕπικοινωνήστε άμεσα με τον προμηθευτή σας.",
+                    "ΛΑΘΟΣ");
+            }
+            return;
         }
 
         // execute programs
         for(k= 0; k< no.ro.Exec.Count; k++) {
             try {
-                Process p= Process.Start(no.ro.Exec[k]);
-                while(true) {
-                    p.WaitForExit(100);
-                    if(p.HasExited) break;
-                    Application.DoEvents();
+                using(Process p= Process.Start(no.ro.Exec[k])) {
+                    while(true) {
+                        p.WaitForExit(100);
+                        if(p.HasExited) break;
+                        Application.DoEvents();
+                    }
                 }
             } catch {
                 if(!no.ro.Exec[k].StartsWith("http:") && !no.ro.Exec[k].StartsWith("https:")) {
@@ -636,7 +654,26 @@ public partial class iUpdateLogin : Form {
     }
 
     private void RebootNow() {
-        ExitWindowEx(2, 0);
+        bool done= false;
+        IntPtr htok= IntPtr.Zero;
+        TokPriv1Luid tp;
+        tp.Count= 1;
+        tp.Luid= 0;
+        tp.Attr= 2; // SE_PRIVILEGE_ENABLED
+        try {
+            // a reboot needs the shutdown privilege enabled in this process's token
+            done= OpenProcessToken(Process.GetCurrentProcess().Handle, 0x28, ref htok) && // TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY
+                LookupPrivilegeValue(null, "SeShutdownPrivilege", ref tp.Luid) &&
+                AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero) &&
+                Marshal.GetLastWin32Error()== 0 &&
+                ExitWindowEx(2, 0); // EWX_REBOOT
+        } catch {
+        } finally {
+            if(htok!= IntPtr.Zero) CloseHandle(htok);
+        }
+        if(!done) {
+            MessageBox.Show("Η επανεκκίνηση απέτυχε.\nΕπανεκκινήστε τον υπολογιστή χειροκίνητα.", "ΛΑΘΟΣ");
+        }
     }
 
     private bool AddRebootAction(string p) {
@@ -679,6 +716,7 @@ public partial class iUpdateLogin : Form {
         List<ResponseObject> l= null;
         foreach(string s1 in newfiles) {
             if(bg.CancellationPending) return;
+            bool read= false;
             try {
                 fs= iUpdateLib.GetFS(RETRIES, DELAY,
                     s1, FileMode.Open, FileAccess.Read, FileShare.None);
@@ -705,12 +743,14 @@ public partial class iUpdateLogin : Form {
                 }
                 fs.Close();
                 fs= null;
+                read= true;
             } catch {
             } finally {
-                if(fs== null) {
-                    File.Delete(s1);
-                } else {
+                if(fs!= null) {
                     fs.Close();
+                } else if(read) {
+                    // a file that could not be opened yet is read on a later poll
+                    try { File.Delete(s1); } catch {}
                 }
             }
         }
