@@ -113,7 +113,12 @@ namespace imessage
                         try
                         {
                             File.Copy(cdata.files[i], pp, true);
-                        }catch{}
+                        }catch (Exception exc)
+                        {
+                            // the XML would name an attachment that was never copied
+                            MessageBox.Show(exc.Message);
+                            return;
+                        }
                     }
 
                 }

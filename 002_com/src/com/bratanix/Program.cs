@@ -194,7 +194,9 @@ namespace com.bratanix
                                     }
                                     catch (Exception ex)
                                     {
+                                        // a broken piece is not staged: the message is not written
                                         MessageBox.Show(ex.Message);
+                                        return;
                                     }
                                     finally
                                     {
@@ -210,6 +212,7 @@ namespace com.bratanix
                             catch (Exception ex)
                             {
                                 MessageBox.Show(ex.Message);
+                                return;
                             }
                             finally
                             {
@@ -223,12 +226,16 @@ namespace com.bratanix
                             dest = ldata + "\\" + st;
                             try
                             {
-                                // Overwrite is allowed; any copy failure omits the file from the
-                                // list without notice.
+                                // Overwrite is allowed; a copy failure is shown and the message
+                                // is not written.
                                 File.Copy(px[ii], dest, true);
                                 d.files.Add(dest);
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                MessageBox.Show(ex.Message);
+                                return;
+                            }
                         }
 
                     }
