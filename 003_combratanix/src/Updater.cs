@@ -470,9 +470,9 @@ public class iFormSend
                     while ((howmuch = fs.Read(readbuf, 0, readbuf.Length)) != 0)
                         requestStream.Write(readbuf, 0, howmuch);
                 } 
-                catch (Exception)
+                catch (Exception e)
                 {
-                    throw;
+                    throw new System.IO.IOException(fname + ": " + e.Message, e);
                 }
                 fs.Close();
 

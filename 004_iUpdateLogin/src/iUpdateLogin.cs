@@ -98,6 +98,8 @@ public partial class iUpdateLogin : Form {
     [DllImport("advapi32.dll", SetLastError=true)]
     static extern bool AdjustTokenPrivileges(IntPtr htok, bool disall, ref TokPriv1Luid newst, int len, IntPtr prev, IntPtr relen);
     [DllImport("kernel32.dll")]
+    static extern IntPtr GetCurrentProcess();
+    [DllImport("kernel32.dll")]
     static extern bool CloseHandle(IntPtr h);
 
     protected override void WndProc(ref Message m) {
@@ -662,7 +664,7 @@ public partial class iUpdateLogin : Form {
         tp.Attr= 2; // SE_PRIVILEGE_ENABLED
         try {
             // a reboot needs the shutdown privilege enabled in this process's token
-            done= OpenProcessToken(Process.GetCurrentProcess().Handle, 0x28, ref htok) && // TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY
+            done= OpenProcessToken(GetCurrentProcess(), 0x28, ref htok) && // TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY
                 LookupPrivilegeValue(null, "SeShutdownPrivilege", ref tp.Luid) &&
                 AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero) &&
                 Marshal.GetLastWin32Error()== 0 &&
