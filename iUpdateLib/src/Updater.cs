@@ -443,7 +443,7 @@ public class iFormSend
             requestStream.Write(aq1, 0, aq1.Length);
 
             byte[] readbuf = new byte[4096];
-            int howmuch = 0, iz = 0; ;
+            int howmuch = 0, iz = 0;
 
             // Files are walked in the same key order as the first pass, so fso[iz] is the stream
             // opened for this key.

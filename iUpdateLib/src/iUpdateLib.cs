@@ -462,31 +462,31 @@ namespace com.bratanix
 						ls.RemoveAt(i);
 					} else {
 						string[] tk = ls[i].Split("\t =".ToCharArray(), 2, StringSplitOptions.RemoveEmptyEntries);
-						int port;
+						int number;
 						if (tk.Length == 2) {
 							if (String.Compare(tk[0], "Host", true) == 0) {
 								tk = tk[1].Split(":".ToCharArray(), 2, StringSplitOptions.RemoveEmptyEntries);
 								Reg.Host = tk[0];
-								if (tk.Length > 1 && int.TryParse(tk[1], out port)) {
-									if (port > 0) {
-										Reg.Port = port;
+								if (tk.Length > 1 && int.TryParse(tk[1], out number)) {
+									if (number > 0) {
+										Reg.Port = number;
 									}
 								}
-							} else if (String.Compare(tk[0], "SSL", true) == 0 && int.TryParse(tk[1], out port)) {
-									Reg.SSL = port > 0;
+							} else if (String.Compare(tk[0], "SSL", true) == 0 && int.TryParse(tk[1], out number)) {
+									Reg.SSL = number > 0;
 							} else if (String.Compare(tk[0], "SN", true) == 0) {
 								Reg.Serial = tk[1];
 							} else if (String.Compare(tk[0], "LocalPath", true) == 0) {
 								Reg.LocalPath = Path.GetFullPath(tk[1]);
 							} else if (String.Compare(tk[0], "Priority", true) == 0) {
 								int priority = 1;
-								if (tk.Length > 1 && int.TryParse(tk[1], out port)) {
-									if (port < 0) {
-										port = 0;
-									} else if (port > 3) {
-										port = 3;
+								if (tk.Length > 1 && int.TryParse(tk[1], out number)) {
+									if (number < 0) {
+										number = 0;
+									} else if (number > 3) {
+										number = 3;
 									}
-									priority = port;
+									priority = number;
 								}
 								Reg.Priority = priority;
 							}
@@ -558,6 +558,6 @@ namespace com.bratanix
 			// Initialize Action
 			Action = ActionEnum.Unknown;
 		}
-		#endregion propertiesU
+		#endregion Nonstatic properties
 	}
 }

@@ -107,12 +107,12 @@ namespace com.bratanix {
         private object[] locking = new object[] { new object(), new object(), new object(), new object() };
         const int MONITOR_DELAY = 100;
         const int FINISH_DELAY = 10000;
-        string p1 = string.Format(@"{0}\$$$1.TMP", iUpdateLib.FilesDir);
-        string p2 = string.Format(@"{0}\$$$2.TMP", iUpdateLib.FilesDir);
+        string checkNowFile = string.Format(@"{0}\$$$1.TMP", iUpdateLib.FilesDir);
+        string checkOftenFile = string.Format(@"{0}\$$$2.TMP", iUpdateLib.FilesDir);
         private XmlSerializer ResponseObjectSerializer = new XmlSerializer(typeof(ResponseObject));
         private char[] delim1 = "=".ToCharArray();
         private char[] delim2 = "[]=".ToCharArray();
-        private string path1 = string.Format(@"{0}\BrataNix\imessage", CommonApplicationDataFolder);
+        private string messageDir = string.Format(@"{0}\BrataNix\imessage", CommonApplicationDataFolder);
         #endregion
 
         #region Constructor --
@@ -185,15 +185,15 @@ namespace com.bratanix {
                 ;
             }
             try {
-                if(File.Exists(p1)) {
+                if(File.Exists(checkNowFile)) {
                     this.QueryServerFlag = true;
-                    File.Delete(p1);
+                    File.Delete(checkNowFile);
                 }
-                if(File.Exists(p2)) {
+                if(File.Exists(checkOftenFile)) {
                     this.tmrMsg = new Timer(new TimerCallback(this.OnCheckMsgTimer));
                     this.QueryTimer.Change(0, 10 * 60 * 1000); // evry 10 min for 1 hr
                     this.tmrMsg.Change(60 * 60 * 1000, -1);
-                    File.Delete(p2);
+                    File.Delete(checkOftenFile);
                 }
             } catch {
                 // a marker that can't be deleted yet is seen again on the next round
@@ -230,8 +230,8 @@ namespace com.bratanix {
                         foreach(KeyValuePair<string,List<iUpdateLib.RegClass>> sublc in lrc) {
                             if(this.Abort) break;
 
-                            StringBuilder __sb = new StringBuilder(sublc.Key);
-                            __sb.AppendFormat("/myweb/iupdate.php?f=qrymaxver&pcid={0}", GetPCID(sublc.Key));
+                            StringBuilder query = new StringBuilder(sublc.Key);
+                            query.AppendFormat("/myweb/iupdate.php?f=qrymaxver&pcid={0}", GetPCID(sublc.Key));
 
                             List<QueryResult> lqr = iUpdateLib.GetListOfQueryResults();
                             int realcount = 0;
@@ -245,7 +245,7 @@ namespace com.bratanix {
                                 }
                                 if(!found) {
                                     realcount++;
-                                    __sb.AppendFormat("&prog[]={0}&version[]={1}&serial[]={2}", rc.Program, rc.Version, rc.Serial);
+                                    query.AppendFormat("&prog[]={0}&version[]={1}&serial[]={2}", rc.Program, rc.Version, rc.Serial);
                                 }
                             }
                             if(realcount > 0) {
@@ -255,7 +255,7 @@ namespace com.bratanix {
                                 }
                                 wc.Proxy = null;
                                 wc.OpenReadCompleted += orceh;
-                                wc.OpenReadAsync(new Uri(__sb.ToString()), new StateData(sublc.Key, sublc.Value, wc));
+                                wc.OpenReadAsync(new Uri(query.ToString()), new StateData(sublc.Key, sublc.Value, wc));
                             }
                         }
                     }
@@ -271,8 +271,7 @@ namespace com.bratanix {
             RegistryKey rkopen = null;
             try {
                 rkopen = Registry.LocalMachine.CreateSubKey(string.Format("{0}\\{1}", REGKEY, new Uri(url).DnsSafeHost));
-                object v = rkopen.GetValue("PCID");
-                return (string)v;
+                return (string)rkopen.GetValue("PCID");
             } catch {
                 return null;
             }
@@ -548,7 +547,7 @@ namespace com.bratanix {
             FileStream fs = null;
             List<ResponseObject> nd = null;
             try {
-                fs = iUpdateLib.GetFS(3, 500, fn, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                fs = iUpdateLib.GetFS(iUpdateLib.RETRIES, iUpdateLib.DELAY, fn, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 XmlSerializer xmlSer = new XmlSerializer(typeof(List<ResponseObject>));
                 try { nd = (List<ResponseObject>)xmlSer.Deserialize(fs); } catch { }
                 if(nd == null) { nd = new List<ResponseObject>(); }
@@ -564,8 +563,7 @@ namespace com.bratanix {
 
         #region BITS Service -----------------------------------------------
         void CheckBITSDownloads(object unused) {
-            Dictionary<string, ResponseObject> argh = null;
-            CheckBITSDownloads(argh);
+            CheckBITSDownloads(null); // the Dictionary overload: only the jobs BITS already holds
         }
         void CheckBITSDownloads(Dictionary<string, ResponseObject> forBITS) {
             autoEvents[3].Reset();
@@ -614,19 +612,19 @@ namespace com.bratanix {
 
                     // first: check tags
                     if(this.Abort) break;
-                    bool found = false, apopmi = false;
+                    bool found = false, create = false;
 
                     if(!jobs.ContainsKey(kvp.Key)) {
-                        apopmi = true;
+                        create = true;
                         foreach(QueryResult qr in lqr) {
                             if(kvp.Value.BaseUrl == qr.BaseUrl && kvp.Value.Program == qr.Program && kvp.Value.Version == qr.Version) {
                                 found = true;
-                                apopmi = !(qr.State == QueryState.Downloaded);
+                                create = !(qr.State == QueryState.Downloaded);
                                 break;
                             }
                             if(found) break;
                         }
-                        if(!apopmi) continue;
+                        if(!create) continue;
 
                         //create job
                         CreateJob(out j, kvp, lqr);
@@ -666,7 +664,7 @@ namespace com.bratanix {
                         // third: check files inside object
                         if(this.Abort) break;
                         if(ok) {
-                            bool oils = false;
+                            bool matched = false;
                             string rn = null;
 
                             for(int i = 0; i < jobs[kvp.Key].files.Count; i++) {
@@ -674,14 +672,14 @@ namespace com.bratanix {
                                     jobs[kvp.Key].files[i].GetRemoteName(out rn);
                                     if(rfd.Url == rn) {
                                         if(this.Abort) break;
-                                        oils = true;
+                                        matched = true;
                                         break;
                                     }
                                 }
-                                if(this.Abort || oils) break;
+                                if(this.Abort || matched) break;
                             }
 
-                            if(!oils) ok = false;
+                            if(!matched) ok = false;
                         }
                     }
 
@@ -786,9 +784,6 @@ namespace com.bratanix {
                     sw.Flush();
                     job.SetDescription(sw.ToString());
                     return true;
-                }
-                catch {
-                    throw;
                 }
                 finally {
                     if(sw != null) { sw.Close(); }
@@ -910,7 +905,7 @@ namespace com.bratanix {
         bool AddFiles(IBackgroundCopyJob job, string dir, KeyValuePair<string, ResponseObject> kvp, List<QueryResult> lqr) {
             if(job == null) { return false; }
             int numelem = 0;
-            bool errbm = false;
+            bool failed = false;
             _BG_FILE_INFO fin;
             // create directory if not exists
             string cdir = null;
@@ -930,13 +925,13 @@ namespace com.bratanix {
                     numelem++;
                 }
                 catch {
-                    errbm = true;
+                    failed = true;
                     break;
                 }
             }
 
             bool ret;
-            if(this.Abort || numelem == 0 || errbm) {
+            if(this.Abort || numelem == 0 || failed) {
                 CancelEx(job);
                 kvp.Value.SetState(lqr, QueryState.Initial);
                 ret = false;
@@ -968,7 +963,7 @@ namespace com.bratanix {
                     if(checkstring == string.Empty) { continue; }
                     for(int i = 0; i <= maxvar; i++) {
                         if(checkstring.StartsWith(targets[i], StringComparison.InvariantCultureIgnoreCase)) {
-                            int port = -1, uport = -1;
+                            int index = -1, subindex = -1;
                             tmps = checkstring.Substring(targets[i].Length).Split(((i == maxvar) ? delim1 : delim2), 3, StringSplitOptions.RemoveEmptyEntries);
                             //find target
                             if(tmps.Length >= 1) {
@@ -977,7 +972,7 @@ namespace com.bratanix {
                                     this.SavePCID(sd.url, s1);
                                 }
                                 else {
-                                    int.TryParse(s1, out port);
+                                    int.TryParse(s1, out index);
                                 }
                             }
                             else { s1 = string.Empty; }
@@ -985,7 +980,7 @@ namespace com.bratanix {
                             //find value
                             if(tmps.Length >= 2) {
                                 s2 = tmps[1].Trim();
-                                if(!int.TryParse(s2, out uport)) { uport = -1; }
+                                if(!int.TryParse(s2, out subindex)) { subindex = -1; }
                             }
                             else { s2 = string.Empty; }
 
@@ -995,21 +990,21 @@ namespace com.bratanix {
                             }
                             else { s3 = string.Empty; }
 
-                            if(port < 0) { break; }
+                            if(index < 0) { break; }
 
                             if(dro == null) { dro = new Dictionary<int, ResponseObject>(); }
-                            if(!dro.ContainsKey(port)) {
+                            if(!dro.ContainsKey(index)) {
                                 ro = new ResponseObject();
                                 System.Uri uri = new System.Uri(sd.url);
                                 ro.BaseUrl = string.Format(@"{0}://{1}", uri.Scheme, uri.Authority);
-                                dro.Add(port, ro);
+                                dro.Add(index, ro);
                             }
                             if(tmps.Length < 2) { break; } // cancel
-                            ro = dro[port];
+                            ro = dro[index];
 
                             // check index
-                            if(i >= 3 && i <= 6) { CheckIndex(ro, (uport >= 0) ? uport : 0); }
-                            else if(i == 7) { CheckExecIndex(ro, (uport >= 0) ? uport : 0); }
+                            if(i >= 3 && i <= 6) { CheckIndex(ro, (subindex >= 0) ? subindex : 0); }
+                            else if(i == 7) { CheckExecIndex(ro, (subindex >= 0) ? subindex : 0); }
 
                             switch(i) {
                                 case 0:
@@ -1024,13 +1019,13 @@ namespace com.bratanix {
                                 case 1: ro.Version = s2; break;
                                 case 2: ro.License = s2; break;
 
-                                case 3: if(uport >= 0) { ro.Data[uport].Url = s3; } else { ro.Data[0].Url = s2; } break;
+                                case 3: if(subindex >= 0) { ro.Data[subindex].Url = s3; } else { ro.Data[0].Url = s2; } break;
                                 case 4:
-                                    if(uport >= 0) { ro.Data[uport].LocalName = s3; ro.Data[uport].InitialIdx = uport; }
+                                    if(subindex >= 0) { ro.Data[subindex].LocalName = s3; ro.Data[subindex].InitialIdx = subindex; }
                                     else { ro.Data[0].LocalName = s2; ro.Data[0].InitialIdx = 0; } break;
-                                case 5: if(uport >= 0) { ro.Data[uport].Dest = s3; } else { ro.Data[0].Dest = s2; } break;
+                                case 5: if(subindex >= 0) { ro.Data[subindex].Dest = s3; } else { ro.Data[0].Dest = s2; } break;
                                 case 6:
-                                    if(uport >= 0) {
+                                    if(subindex >= 0) {
                                         DateTime dt;
                                         try {
                                             // 20061013041911
@@ -1045,21 +1040,21 @@ namespace com.bratanix {
                                         catch {
                                             dt = DateTime.UtcNow;
                                         }
-                                        ro.Data[uport].Date = dt;
+                                        ro.Data[subindex].Date = dt;
                                     }
                                     else { ro.Data[0].Date = DateTime.UtcNow; } break;
                                 case 7:
-                                    if(uport >= 0) { ro.Exec[uport] = s3; }
+                                    if(subindex >= 0) { ro.Exec[subindex] = s3; }
                                     else { ro.Exec[0] = s2; } break;
                                 case 8:
                                     if(!string.IsNullOrEmpty(s2)) {
                                         iUpdateLib.MyLog(string.Format("Error from url {0}\r\n{1}", sd.url, s2));
                                         if(wrongones == null) { wrongones = new List<int>(); }
-                                        wrongones.Add(port);
+                                        wrongones.Add(index);
                                     } break;
                             }
                             ro.LastUpdate = DateTime.UtcNow;
-                            dro[port] = ro;
+                            dro[index] = ro;
                             break;
                         }
                     }
@@ -1102,8 +1097,8 @@ namespace com.bratanix {
             if(!this.Abort) {
                 try {
                     load_regclass();
-                    if(!Directory.Exists(path1)) Directory.CreateDirectory(path1);
-                    string[] dirs = Directory.GetDirectories(path1);
+                    if(!Directory.Exists(messageDir)) Directory.CreateDirectory(messageDir);
+                    string[] dirs = Directory.GetDirectories(messageDir);
                     for(int i = 0; !this.Abort && i < dirs.Length; i++) if(process_dir(dirs[i])) {
                             try {
                                 Directory.Delete(dirs[i], true);
@@ -1116,13 +1111,13 @@ namespace com.bratanix {
         }
 
         private class cPROCDIR {
-            public string rc; public cDATA cd1; public string pcid;
+            public string conffile; public cDATA cd1; public string pcid;
             public string www_server;
             public string k1;
             public Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
 
             public cPROCDIR(string subdir) {
-                this.rc = string.Format(@"{0}\~imessage.xml", subdir);
+                this.conffile = string.Format(@"{0}\~imessage.xml", subdir);
             }
             // SOFTWARE\\ZALTALIN Hellas\\iUpdate\\~~~~ --> this.www_server
             public bool send_file(string usrfile) {
@@ -1172,7 +1167,7 @@ namespace com.bratanix {
                             try {
                                 this.cd1.msgid = System.Convert.ToInt32(arr[i].Substring(6));
                                 XmlSerializer xs = new XmlSerializer(typeof(cDATA));
-                                StreamWriter sw = new StreamWriter(this.rc);
+                                StreamWriter sw = new StreamWriter(this.conffile);
                                 try {
                                     xs.Serialize(sw, this.cd1);
                                 } catch(Exception ex) {
@@ -1218,13 +1213,13 @@ namespace com.bratanix {
         }
         private void load_regclass() {
             this.rca = null;
-            string str1 = string.Format(@"{0}\BrataNix\iUpdate.xml", CommonApplicationDataFolder);
-            if(!File.Exists(str1)) { return; }
+            string regfile = string.Format(@"{0}\BrataNix\iUpdate.xml", CommonApplicationDataFolder);
+            if(!File.Exists(regfile)) { return; }
 
             try {
 
                 XmlSerializer xs = new XmlSerializer(typeof(iUpdateLib.RegClass[]));
-                using(StreamReader sr = new StreamReader(str1)) {
+                using(StreamReader sr = new StreamReader(regfile)) {
                     try {
                         this.rca = (iUpdateLib.RegClass[])xs.Deserialize(sr);
                     }
@@ -1253,14 +1248,14 @@ namespace com.bratanix {
             try { Convert.ToInt32(lname); } catch { return false; }
 
             iUpdateMain.cPROCDIR pd = new cPROCDIR(subdir);
-            if(!File.Exists(pd.rc)) { return false; }
+            if(!File.Exists(pd.conffile)) { return false; }
 
             iUpdateLib.MyLog("iMessage", "Processing catalog " + subdir, EventLogEntryType.Information);
 
             // load the conf file
             try {
                 XmlSerializer xs = new XmlSerializer(typeof(cDATA));
-                using(StreamReader sr = new StreamReader(pd.rc)) {
+                using(StreamReader sr = new StreamReader(pd.conffile)) {
                     try {
                         pd.cd1 = (cDATA)xs.Deserialize(sr);
                     }
@@ -1284,8 +1279,7 @@ namespace com.bratanix {
             try {
                 Microsoft.Win32.RegistryKey rko = pd.rk.OpenSubKey(pd.k1);
                 if(rko != null) {
-                    object v = rko.GetValue("PCID");
-                    pd.pcid = (string)v;
+                    pd.pcid = (string)rko.GetValue("PCID");
                     rko.Close();
                 }
             }
