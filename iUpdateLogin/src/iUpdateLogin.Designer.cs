@@ -67,7 +67,7 @@ partial class iUpdateLogin {
         this.CheckNow.Name = "CheckNow";
         this.CheckNow.Size = new System.Drawing.Size(286, 22);
         this.CheckNow.Text = "Check now!";
-        this.CheckNow.Click += new System.EventHandler(this.toolStripMenuItem1_Click_1);
+        this.CheckNow.Click += new System.EventHandler(this.CheckNow_Click);
         // 
         // toolStripMenuItem2
         // 
@@ -87,7 +87,7 @@ partial class iUpdateLogin {
         this.snv.Name = "snv";
         this.snv.Size = new System.Drawing.Size(286, 22);
         this.snv.Text = "Show new &versions";
-        this.snv.Click += new System.EventHandler(this.toolStripMenuItem1_Click);
+        this.snv.Click += new System.EventHandler(this.NewVersionItem_Click);
         // 
         // idu
         // 

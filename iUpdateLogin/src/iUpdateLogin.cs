@@ -45,9 +45,9 @@ public partial class iUpdateLogin : Form {
     private int PollingPeriod= POLLINGPERIOD;
     private int Notifications= NOTIFICATIONS;
     private int TimeBetweenNotifications= TIME_BETWEEN_NOTIFICATIONS;
-    private EventHandler ClickHandler1;
-    private EventHandler ClickHandler2;
-    private EventHandler ClickHandler3;
+    private EventHandler InstallClickHandler;
+    private EventHandler NewVersionClickHandler;
+    private EventHandler ForceDownloadClickHandler;
 
     public iUpdateLogin() {
         bool haschanged= false;
@@ -57,9 +57,9 @@ public partial class iUpdateLogin : Form {
 
         t1.Interval= PollingPeriod;
 
-        ClickHandler1 = new EventHandler(ti_Click);
-        ClickHandler2 = new EventHandler(toolStripMenuItem1_Click);
-        ClickHandler3 = new EventHandler(ti_Click1);
+        InstallClickHandler = new EventHandler(InstallItem_Click);
+        NewVersionClickHandler = new EventHandler(NewVersionItem_Click);
+        ForceDownloadClickHandler = new EventHandler(ForceDownloadItem_Click);
         TheList= new Dictionary<string, NotificationObject>();
         LoadTheList();
         // clear browser open field and notification counter on startup
@@ -82,8 +82,8 @@ public partial class iUpdateLogin : Form {
         }
     }
 
-    [DllImport("User32.dll", EntryPoint="ExitWindowsEx", SetLastError=true)]
-    static extern bool ExitWindowEx(uint uFlags, uint dwReason);
+    [DllImport("User32.dll", SetLastError=true)]
+    static extern bool ExitWindowsEx(uint uFlags, uint dwReason);
 
     [StructLayout(LayoutKind.Sequential, Pack=1)]
     private struct TokPriv1Luid {
@@ -295,7 +295,7 @@ public partial class iUpdateLogin : Form {
         string[] cmpfiles= null;
         int nnotif= 0;
         int ninst= 0;
-        TimeSpan ts2= new TimeSpan(0, 0, 0, 0, TimeBetweenNotifications);
+        TimeSpan betweenNotifications= new TimeSpan(0, 0, 0, 0, TimeBetweenNotifications);
 
         try {
             newfiles= Directory.GetFiles(df, "new*.xml");
@@ -357,7 +357,7 @@ public partial class iUpdateLogin : Form {
                     ss+= "Download(s) complete:";
                     foreach(KeyValuePair<string, NotificationObject> o in TheList) {
                         if(o.Value.Notifications< Notifications &&
-                            utn> (o.Value.LastNotification+ ts2) &&
+                            utn> (o.Value.LastNotification+ betweenNotifications) &&
                             o.Value.ForInstallation) {
                             o.Value.Notifications++;
                             o.Value.LastNotification= utn;
@@ -371,7 +371,7 @@ public partial class iUpdateLogin : Form {
                     ss+= "New version(s):";
                     foreach(KeyValuePair<string, NotificationObject> o in TheList) {
                         if(o.Value.Notifications< Notifications &&
-                            utn> (o.Value.LastNotification+ ts2) &&
+                            utn> (o.Value.LastNotification+ betweenNotifications) &&
                             !o.Value.ForInstallation) {
                             o.Value.Notifications++;
                             o.Value.LastNotification= utn;
@@ -404,18 +404,18 @@ public partial class iUpdateLogin : Form {
                 string tdir= Path.Combine(df, string.Format("{0} {1}",
                     tqr.Program, tqr.Version));
                 dirs[i]= tdir;
-                bool tdtexi= Directory.Exists(tdir);
+                bool exists= Directory.Exists(tdir);
 
                 if(tqr.State== QueryState.COMPLETE ||
                     tqr.State== QueryState.IN_PROGRESS) {
-                    if(!tdtexi) {
+                    if(!exists) {
                         // download directory doesn't exist
                         tqr.State= QueryState.VIRGIN;
                     }
                 }
 
                 if(tqr.State== QueryState.COMPLETE) {
-                    if(tdtexi) {
+                    if(exists) {
                         // somehow we didn't mark it "done_installed"
                         if(tqr.ro== null) {
                             // must delete this entry
@@ -440,13 +440,13 @@ public partial class iUpdateLogin : Form {
             string[] di2= Directory.GetDirectories(iUpdateLib.DownloadDir);
             if(di2!= null) {
                 foreach(string s1 in di2) {
-                    bool bb= false;
+                    bool found= false;
                     foreach(string s2 in dirs) {
                         if(s2== s1) {
-                            bb= true; break;
+                            found= true; break;
                         }
                     }
-                    if(!bb) {
+                    if(!found) {
                         Directory.Delete(s1, true);
                     }
                 }
@@ -466,10 +466,10 @@ public partial class iUpdateLogin : Form {
                     o.Value.ro.Version).Trim();
                 ToolStripItem ti= idu.DropDownItems.Add(s1);
                 ti.Tag= o.Value;
-                ti.Click+= this.ClickHandler1;
+                ti.Click+= this.InstallClickHandler;
                 ti= frd.DropDownItems.Add(s1);
                 ti.Tag= o.Value;
-                ti.Click+= this.ClickHandler3;
+                ti.Click+= this.ForceDownloadClickHandler;
             }
         }
         idu.Enabled= frd.Enabled= (idu.DropDownItems.Count>0 && !NoIdu);
@@ -481,13 +481,13 @@ public partial class iUpdateLogin : Form {
                     o.Value.ro.Version).Trim();
                 ToolStripItem ti= snv.DropDownItems.Add(s1);
                 ti.Tag= o.Value;
-                ti.Click+= this.ClickHandler2;
+                ti.Click+= this.NewVersionClickHandler;
             }
         }
         snv.Enabled= (snv.DropDownItems.Count>0);
     }
 
-    private void ti_Click1(object sender, EventArgs e) {
+    private void ForceDownloadItem_Click(object sender, EventArgs e) {
         ToolStripItem tsi= sender as ToolStripItem;
         if(tsi== null) return;
         NotificationObject no= tsi.Tag as NotificationObject;
@@ -543,7 +543,7 @@ public partial class iUpdateLogin : Form {
         FillMenus();
     }
 
-    private void ti_Click(object sender, EventArgs e) {
+    private void InstallItem_Click(object sender, EventArgs e) {
         ToolStripItem tsi= sender as ToolStripItem;
         if(tsi== null) return;
         NotificationObject no= tsi.Tag as NotificationObject;
@@ -555,7 +555,7 @@ public partial class iUpdateLogin : Form {
 
     private void InstallIt(NotificationObject no) {
         int k;
-        bool deferred= false, failed= false, fileexists;
+        bool deferred= false, failed= false, destEmpty;
         string thefiles= iUpdateLib.DownloadDir;
         string theupd= string.Format("{0} {1}", no.ro.Program, no.ro.Version).Trim();
 
@@ -563,10 +563,10 @@ public partial class iUpdateLogin : Form {
         for(k= 0; k< no.ro.Data.Count; k++) {
             string s2= string.Format("{0}\\{1}\\{2}.tmp", thefiles,
                 theupd, no.ro.Data[k].InitialIdx);
-            fileexists= string.IsNullOrEmpty(no.ro.Data[k].Dest);
-            string s3= fileexists ? Path.GetDirectoryName(s2) : null;
+            destEmpty= string.IsNullOrEmpty(no.ro.Data[k].Dest);
+            string s3= destEmpty ? Path.GetDirectoryName(s2) : null;
             string s4;
-            if(fileexists) {
+            if(destEmpty) {
                 s4= string.Format("{0}\\{1}", s3, no.ro.Data[k].LocalName);
             } else {
                 s4= string.Format("{0}\\{1}", no.ro.Data[k].Dest, no.ro.Data[k].LocalName);
@@ -668,7 +668,7 @@ public partial class iUpdateLogin : Form {
                 LookupPrivilegeValue(null, "SeShutdownPrivilege", ref tp.Luid) &&
                 AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero) &&
                 Marshal.GetLastWin32Error()== 0 &&
-                ExitWindowEx(2, 0); // EWX_REBOOT
+                ExitWindowsEx(2, 0); // EWX_REBOOT
         } catch {
         } finally {
             if(htok!= IntPtr.Zero) CloseHandle(htok);
@@ -781,7 +781,7 @@ public partial class iUpdateLogin : Form {
         f.Show();
     }
 
-    private void toolStripMenuItem1_Click(object sender, EventArgs e) {
+    private void NewVersionItem_Click(object sender, EventArgs e) {
         ToolStripItem tsi= sender as ToolStripItem;
         if(tsi== null) return;
         NotificationObject no= tsi.Tag as NotificationObject;
@@ -803,7 +803,7 @@ public partial class iUpdateLogin : Form {
         }
     }
 
-    private void toolStripMenuItem1_Click_1(object sender, EventArgs e) {
+    private void CheckNow_Click(object sender, EventArgs e) {
         using(FileStream fs= File.Create(
             string.Format("{0}\\$$$1.TMP", iUpdateLib.FilesDir))) {
             fs.Close();
