@@ -27,23 +27,23 @@ namespace imessage
                     case "-u":
                         // A switch given as the last argument has no value, so it is ignored
                         // rather than reading past the end.
-                        if ((i >= args.Length - 1)) continue;
-                        cdata.userid = (String)args[i + 1];
+                        if (i >= args.Length - 1) continue;
+                        cdata.userid = args[i + 1];
                         i++;
                         break;
                     case "-m":
-                        if ((i >= args.Length - 1)) continue;
-                        cdata.message = (String)args[i + 1];
+                        if (i >= args.Length - 1) continue;
+                        cdata.message = args[i + 1];
                         i++;
                         break;
                     case "-s":
-                        if ((i >= args.Length - 1)) continue;
-                        cdata.subject= (String)args[i + 1];
+                        if (i >= args.Length - 1) continue;
+                        cdata.subject= args[i + 1];
                         i++;
                         break;
                     case "-f":
-                        if ((i >= args.Length - 1)) continue;
-                        cdata.AddFile((String)args[i + 1]);
+                        if (i >= args.Length - 1) continue;
+                        cdata.AddFile(args[i + 1]);
                         i++;
                         break;
                     case "-437":
@@ -90,7 +90,7 @@ namespace imessage
             //copy files
             if (cdata.files!=null)
             {
-                String dest_dir,dest_ext,pp;
+                String name,dest_ext,pp;
                 int count2;
                 for (i = 0; i < cdata.files.Length;i++)
                 {
@@ -99,16 +99,16 @@ namespace imessage
                     // list that is written to the XML.
                     if (File.Exists(cdata.files[i]))
                     {
-                        dest_dir = Path.GetFileNameWithoutExtension(cdata.files[i]);
+                        name = Path.GetFileNameWithoutExtension(cdata.files[i]);
                         dest_ext = Path.GetExtension(cdata.files[i]);
 
 
-                        pp = path_1+@"\"+dest_dir+dest_ext ;
+                        pp = path_1+@"\"+name+dest_ext ;
                         while (File.Exists(pp))
                         {
                             // A name clash gets a counter before the extension, so report.txt
                             // becomes report2.txt, then report3.txt.
-                            pp = path_1 + String.Format(@"\{0}{1}{2}", dest_dir, count2 = count2 + 1, dest_ext);
+                            pp = path_1 + String.Format(@"\{0}{1}{2}", name, count2 = count2 + 1, dest_ext);
                         }
                         try
                         {

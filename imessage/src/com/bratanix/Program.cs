@@ -117,22 +117,22 @@ namespace com.bratanix
             // Folders whose names are not integers are skipped by the catch; with none found the
             // new folder is 1.
             string[] targDirs = Directory.GetDirectories(ldata);
-            int ll,f=0; 
+            int number,highest=0; 
             for (int ii = 0; ii < targDirs.Length; ii++)
             {
                 try
                 {
-                    ll = Convert.ToInt32(Path.GetFileName(targDirs[ii]));
-                    if (ll > f)
+                    number = Convert.ToInt32(Path.GetFileName(targDirs[ii]));
+                    if (number > highest)
                     {
-                        f = ll;
+                        highest = number;
                     }
                 }
                 catch { }
             }
             // One more than the highest number, e.g. existing 3 and 7 give 8, so earlier messages
             // are never overwritten.
-            ldata+=String.Format("\\{0}",f+1);
+            ldata+=String.Format("\\{0}",highest+1);
             Directory.CreateDirectory(ldata);
 
             String st,fil,suffix,dest;
@@ -142,28 +142,28 @@ namespace com.bratanix
             {                
                 // 256 KB; files larger than this are split into pieces of this size.
                 int sz = 262144;
-                List<string> px = new List<string>();
-                px.AddRange(d.files);
+                List<string> sources = new List<string>();
+                sources.AddRange(d.files);
                 // File list is rebuilt with the copied names; missing source files drop out
                 // silently.
                 d.files.Clear();
-                for (int ii = 0; ii < px.Count; ii++)
+                for (int ii = 0; ii < sources.Count; ii++)
                 {
-                    if (File.Exists(px[ii]))
+                    if (File.Exists(sources[ii]))
                     {
 
-                        FileInfo fi = new FileInfo(px[ii]);
+                        FileInfo fi = new FileInfo(sources[ii]);
                         // Convert.ToInt32 throws for files of 2 GB or more.
                         int len = Convert.ToInt32(fi.Length);
-                        fil = Path.GetFileNameWithoutExtension(px[ii]);
-                        suffix = Path.GetExtension(px[ii]);
+                        fil = Path.GetFileNameWithoutExtension(sources[ii]);
+                        suffix = Path.GetExtension(sources[ii]);
                         if (len > sz)
                         {
                             // more than sz ? break it
-                            int k = Convert.ToInt32(Math.Ceiling((double)len / (double)sz));
+                            int k = Convert.ToInt32(Math.Ceiling((double)len / sz));
                             // make k pieces
                             int bytes_left=len;
-                            BinaryReader br_source=new BinaryReader(File.Open(px[ii], FileMode.Open));
+                            BinaryReader br_source=new BinaryReader(File.Open(sources[ii], FileMode.Open));
                             try
                             {
                                 for (int n = 0; n < k; n++)
@@ -228,7 +228,7 @@ namespace com.bratanix
                             {
                                 // Overwrite is allowed; a copy failure is shown and the message
                                 // is not written.
-                                File.Copy(px[ii], dest, true);
+                                File.Copy(sources[ii], dest, true);
                                 d.files.Add(dest);
                             }
                             catch (Exception ex)
