@@ -1309,9 +1309,7 @@ namespace com.bratanix {
             return go_on;
         }
         #endregion
+        #endregion
+        #endregion
     }
-    #endregion
-
-
 }
-#endregion
